@@ -201,6 +201,9 @@ namespace WxConnectionJob
 			_formX=_serialForm.Location.X;
 			_formY=_serialForm.Location.Y;
 
+			if(_mainDriver._connected)
+				DoCompatibilityCheck();
+
 			// Resets the cursor in case the dialog left a wait cursor showing.
 			System.Windows.Forms.Cursor.Current = System.Windows.Forms.Cursors.Default;
 		}

@@ -21,7 +21,7 @@ namespace WxConnectionJob
         Graphics _g;
         bool _fullFramework;
         int _blueToothPort;
-        WxRegistryNamespace.WxRegistry _registry;
+        WxRegistry _registry;
         private System.Windows.Forms.Label _targetLbl;
         private System.Windows.Forms.ComboBox _targetCBox;
         private System.Windows.Forms.Label _flowLbl;
@@ -66,13 +66,13 @@ namespace WxConnectionJob
             _blueToothPort = -1;
             _fullFramework = fullFramework;
             _g = this.CreateGraphics();
-            _registry = new WxRegistryNamespace.WxRegistry();
+            _registry = new WxRegistry();
             if (!_fullFramework)
             {
                 byte[] comPortNumber = new byte[4];
                 // Only the first byte of the stored value is used as the port number, so ports
                 // above 255 cannot be represented. A missing value falls back to port 9.
-                comPortNumber = _registry.GetValue(WxRegistryNamespace.ValueTypes.HKEY_LOCAL_MACHINE, "Software\\WIDCOMM\\BtConfig\\Applications\\0001", "ComPortNumber");
+                comPortNumber = _registry.GetValue(WxRegistry.HKEY_LOCAL_MACHINE, "Software\\WIDCOMM\\BtConfig\\Applications\\0001", "ComPortNumber");
                 if (comPortNumber == null)
                     _blueToothPort = 9;
                 else
@@ -546,16 +546,16 @@ namespace WxConnectionJob
         /// </summary>
         private void RetrieveCOMPortsFromRegistry()
         {
-            BaseRegistryNamespace.BaseRegistry registry = new BaseRegistryNamespace.BaseRegistry(_fullFramework);
+            BaseRegistry registry = new BaseRegistry(_fullFramework);
             if (_fullFramework)
             {
-                int key = (int)registry.OpenKey(WxRegistryNamespace.ValueTypes.HKEY_LOCAL_MACHINE, "Hardware\\DeviceMap\\SerialComm");
+                int key = (int)registry.OpenKey(WxRegistry.HKEY_LOCAL_MACHINE, "Hardware\\DeviceMap\\SerialComm");
                 ArrayList serialNames = registry.GetSubKeyValueNames(key);
                 registry.CloseKey((uint)key);
                 ArrayList portList = new ArrayList();
                 for (int i = 0; i < serialNames.Count; i++)
                 {
-                    string comPortName = registry.GetString(WxRegistryNamespace.ValueTypes.HKEY_LOCAL_MACHINE, "Hardware\\DeviceMap\\SerialComm", (string)serialNames[i]);
+                    string comPortName = registry.GetString(WxRegistry.HKEY_LOCAL_MACHINE, "Hardware\\DeviceMap\\SerialComm", (string)serialNames[i]);
                     // Trim only strips the listed characters from both ends. For example, "COM3"
                     // or "COM3:" becomes "3". A name whose remainder is not a number throws in the
                     // conversion and is skipped.
@@ -582,14 +582,14 @@ namespace WxConnectionJob
             }
             else
             {
-                int key = (int)registry.OpenKey(WxRegistryNamespace.ValueTypes.HKEY_LOCAL_MACHINE, "Drivers\\Active");
+                int key = (int)registry.OpenKey(WxRegistry.HKEY_LOCAL_MACHINE, "Drivers\\Active");
                 ArrayList driverActiveList = registry.GetSubKeyNames(key);
                 registry.CloseKey((uint)key);
                 ArrayList portList = new ArrayList();
                 for (int i = 0; i < driverActiveList.Count; i++)
                 {
                     string driverActive = "Drivers\\Active\\" + (string)driverActiveList[i];
-                    key = (int)registry.OpenKey(WxRegistryNamespace.ValueTypes.HKEY_LOCAL_MACHINE, driverActive);
+                    key = (int)registry.OpenKey(WxRegistry.HKEY_LOCAL_MACHINE, driverActive);
                     ArrayList subValueName = registry.GetSubKeyValueNames(key);
                     registry.CloseKey((uint)key);
                     for (int j = 0; j < subValueName.Count; j++)
@@ -598,10 +598,10 @@ namespace WxConnectionJob
                         // path.
                         if ((string)subValueName[j] == "Key")
                         {
-                            string key_value = registry.GetString(WxRegistryNamespace.ValueTypes.HKEY_LOCAL_MACHINE, driverActive, "Key");
+                            string key_value = registry.GetString(WxRegistry.HKEY_LOCAL_MACHINE, driverActive, "Key");
                             if (key_value.IndexOf("Drivers\\BuiltIn\\Serial") >= 0)
                             {
-                                string comPortName = registry.GetString(WxRegistryNamespace.ValueTypes.HKEY_LOCAL_MACHINE, driverActive, "Name");
+                                string comPortName = registry.GetString(WxRegistry.HKEY_LOCAL_MACHINE, driverActive, "Name");
                                 if (comPortName.IndexOf("COM") >= 0)
                                 {
                                     // '\0' is included so that a trailing null terminator in the
@@ -618,7 +618,7 @@ namespace WxConnectionJob
                             }
                             else if (key_value.IndexOf("Drivers\\PCMCIA\\Serial") >= 0)
                             {
-                                string comPortName = registry.GetString(WxRegistryNamespace.ValueTypes.HKEY_LOCAL_MACHINE, driverActive, "Name");
+                                string comPortName = registry.GetString(WxRegistry.HKEY_LOCAL_MACHINE, driverActive, "Name");
                                 if (comPortName.IndexOf("COM") >= 0)
                                 {
                                     char[] characters = { ':', 'C', 'O', 'M', '\0' };
@@ -673,37 +673,37 @@ namespace WxConnectionJob
         private void PopulateFields()
         {
             // Read the port settings from the registry and populate the combo boxes appropriately.
-            string portString = _registry.GetString(WxRegistryNamespace.ValueTypes.HKEY_CURRENT_USER, "Software\\OBDELIN\\Click\\Serial", "Port");
+            string portString = _registry.GetString(WxRegistry.HKEY_CURRENT_USER, "Software\\OBDELIN\\Click\\Serial", "Port");
             // Strip off the trailing '\0'
             char[] characters = new char[1];
             // A new char[1] holds a single '\0', so TrimEnd removes only trailing null characters.
             string portVal = portString.TrimEnd(characters);
 
-            string flowString = _registry.GetString(WxRegistryNamespace.ValueTypes.HKEY_CURRENT_USER, "Software\\OBDELIN\\Click\\Serial", "FlowControl");
+            string flowString = _registry.GetString(WxRegistry.HKEY_CURRENT_USER, "Software\\OBDELIN\\Click\\Serial", "FlowControl");
             char[] characters1 = new char[1];
             string flowVal = flowString.TrimEnd(characters1);
 
-            string targetString = _registry.GetString(WxRegistryNamespace.ValueTypes.HKEY_CURRENT_USER, "Software\\OBDELIN\\Click\\Serial", "TargetNet");
+            string targetString = _registry.GetString(WxRegistry.HKEY_CURRENT_USER, "Software\\OBDELIN\\Click\\Serial", "TargetNet");
             char[] characters2 = new char[1];
             string targetVal = targetString.TrimEnd(characters2);
 
-            string stopBitsString = _registry.GetString(WxRegistryNamespace.ValueTypes.HKEY_CURRENT_USER, "Software\\OBDELIN\\Click\\Serial", "StopBits");
+            string stopBitsString = _registry.GetString(WxRegistry.HKEY_CURRENT_USER, "Software\\OBDELIN\\Click\\Serial", "StopBits");
             char[] characters3 = new char[1];
             string stopBitVal = stopBitsString.TrimEnd(characters3);
 
-            string parityString = _registry.GetString(WxRegistryNamespace.ValueTypes.HKEY_CURRENT_USER, "Software\\OBDELIN\\Click\\Serial", "Parity");
+            string parityString = _registry.GetString(WxRegistry.HKEY_CURRENT_USER, "Software\\OBDELIN\\Click\\Serial", "Parity");
             char[] characters4 = new char[1];
             string parityVal = parityString.TrimEnd(characters4);
 
-            string baudString = _registry.GetString(WxRegistryNamespace.ValueTypes.HKEY_CURRENT_USER, "Software\\OBDELIN\\Click\\Serial", "Baud");
+            string baudString = _registry.GetString(WxRegistry.HKEY_CURRENT_USER, "Software\\OBDELIN\\Click\\Serial", "Baud");
             char[] characters5 = new char[1];
             string baudVal = baudString.TrimEnd(characters5);
 
-            int timeout = _registry.GetInt(WxRegistryNamespace.ValueTypes.HKEY_CURRENT_USER, "Software\\OBDELIN\\Click\\Serial", "Timeout");
+            int timeout = _registry.GetInt(WxRegistry.HKEY_CURRENT_USER, "Software\\OBDELIN\\Click\\Serial", "Timeout");
 
-            int dataBits = _registry.GetInt(WxRegistryNamespace.ValueTypes.HKEY_CURRENT_USER, "Software\\OBDELIN\\Click\\Serial", "DataBits");
+            int dataBits = _registry.GetInt(WxRegistry.HKEY_CURRENT_USER, "Software\\OBDELIN\\Click\\Serial", "DataBits");
 
-            int bufferSize = _registry.GetInt(WxRegistryNamespace.ValueTypes.HKEY_CURRENT_USER, "Software\\OBDELIN\\Click\\Serial", "BufferSize");
+            int bufferSize = _registry.GetInt(WxRegistry.HKEY_CURRENT_USER, "Software\\OBDELIN\\Click\\Serial", "BufferSize");
 
             // FindIndex returns -1 when no item matches, which leaves the box with no selection.
             if (portVal != "")
@@ -962,15 +962,15 @@ namespace WxConnectionJob
            }
            else
            {
-                _registry.SetString(WxRegistryNamespace.ValueTypes.HKEY_CURRENT_USER, "Software\\OBDELIN\\Click\\Serial\\", "Port", comPort);
-                _registry.SetString(WxRegistryNamespace.ValueTypes.HKEY_CURRENT_USER, "Software\\OBDELIN\\Click\\Serial\\", "Baud", baudRate);
-                _registry.SetString(WxRegistryNamespace.ValueTypes.HKEY_CURRENT_USER, "Software\\OBDELIN\\Click\\Serial\\", "TargetNet", target);
-                _registry.SetString(WxRegistryNamespace.ValueTypes.HKEY_CURRENT_USER, "Software\\OBDELIN\\Click\\Serial\\", "FlowControl", flowCont);
-                _registry.SetString(WxRegistryNamespace.ValueTypes.HKEY_CURRENT_USER, "Software\\OBDELIN\\Click\\Serial\\", "StopBits", stopBits);
-                _registry.SetString(WxRegistryNamespace.ValueTypes.HKEY_CURRENT_USER, "Software\\OBDELIN\\Click\\Serial\\", "Parity", parity);
-                _registry.SetInt(WxRegistryNamespace.ValueTypes.HKEY_CURRENT_USER, "Software\\OBDELIN\\Click\\Serial\\", "Timeout", timeout);
-                _registry.SetInt(WxRegistryNamespace.ValueTypes.HKEY_CURRENT_USER, "Software\\OBDELIN\\Click\\Serial\\", "DataBits", dataBits);
-                _registry.SetInt(WxRegistryNamespace.ValueTypes.HKEY_CURRENT_USER, "Software\\OBDELIN\\Click\\Serial\\", "BufferSize", bufSz);
+                _registry.SetString(WxRegistry.HKEY_CURRENT_USER, "Software\\OBDELIN\\Click\\Serial\\", "Port", comPort);
+                _registry.SetString(WxRegistry.HKEY_CURRENT_USER, "Software\\OBDELIN\\Click\\Serial\\", "Baud", baudRate);
+                _registry.SetString(WxRegistry.HKEY_CURRENT_USER, "Software\\OBDELIN\\Click\\Serial\\", "TargetNet", target);
+                _registry.SetString(WxRegistry.HKEY_CURRENT_USER, "Software\\OBDELIN\\Click\\Serial\\", "FlowControl", flowCont);
+                _registry.SetString(WxRegistry.HKEY_CURRENT_USER, "Software\\OBDELIN\\Click\\Serial\\", "StopBits", stopBits);
+                _registry.SetString(WxRegistry.HKEY_CURRENT_USER, "Software\\OBDELIN\\Click\\Serial\\", "Parity", parity);
+                _registry.SetInt(WxRegistry.HKEY_CURRENT_USER, "Software\\OBDELIN\\Click\\Serial\\", "Timeout", timeout);
+                _registry.SetInt(WxRegistry.HKEY_CURRENT_USER, "Software\\OBDELIN\\Click\\Serial\\", "DataBits", dataBits);
+                _registry.SetInt(WxRegistry.HKEY_CURRENT_USER, "Software\\OBDELIN\\Click\\Serial\\", "BufferSize", bufSz);
            }
        }
 

@@ -251,8 +251,8 @@ namespace WxCommunication.ModemComm
       // Send the dialing string
       string s = "ATDT "+this._phoneNumber.Number+"\r";
 
-      // If dailing mode is pulse, choose the right command
-      if( this._dialMode==Dial.PULSE )
+      // In manual dial mode the dial command goes out without the number
+      if( this._dialMode==Dial.manual )
         s = "ATX3DT\r";
 
       byte[] buf = new byte[ s.Length ];

@@ -92,7 +92,7 @@ namespace WxCommunication.SerialComm
 			}
 			// An unknown baud rate falls back to 9600 so that OpenPort always receives a real
 			// rate.
-			if (baudRate == Baud.bpsUnknown)							
+			if (baudRate == Baud.bpsUndefined)							
 				baudRate = Baud.bps9600;
 			_portSettings.BasicSettings._baudRate	= baudRate;
 			_portSettings.BasicSettings._byteSize	= byteSize;
