@@ -960,7 +960,11 @@ namespace GarnoLia
 								break;
 							}
 						}
-						if(val != "" && pre != "")
+						// The timeout is stored as a number, as the serial settings dialog stores
+						// and reads it.
+						if(val == "Timeout")
+							BaseReg.SetInt(0x80000001u, pre, val, Convert.ToInt32(args[i]));
+						else if(val != "" && pre != "")
 							BaseReg.SetString(0x80000001u, pre, val, args[i]);
 					}
 				}

@@ -113,9 +113,9 @@ namespace WxConnectionJob
 		private void UpdateStatus()
 		{
 			if (_driver._connected)
-				_statusLbl.Text = "Connected to " + _driver.destID.ToString().PadLeft(5, '0');
+				_statusLbl.Text = "Device " + _driver.destID.ToString().PadLeft(5, '0');
 			else
-				_statusLbl.Text = "Not connected";
+				_statusLbl.Text = "Offline";
 		}
 
 		private void SerialForm_Shown(object sender, System.EventArgs e)
@@ -252,16 +252,11 @@ namespace WxConnectionJob
 		}
 
 		/// <summary>
-		/// A number the settings dialog saved as an int, or the command line as text; "" when
-		/// there is none.
+		/// A number saved in the registry, as text; "" when there is none.
 		/// </summary>
 		private static string SavedNumber(BaseRegistry registry, string key, string name)
 		{
-			string text = registry.GetString(BaseRegistry.HKEY_CURRENT_USER, key, name);
-			int number;
-			if (int.TryParse(text, out number))
-				return text;
-			number = registry.GetInt(BaseRegistry.HKEY_CURRENT_USER, key, name);
+			int number = registry.GetInt(BaseRegistry.HKEY_CURRENT_USER, key, name);
 			return number == -1 ? "" : number.ToString();
 		}
 	}

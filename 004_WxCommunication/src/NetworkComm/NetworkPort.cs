@@ -284,9 +284,9 @@ namespace WxCommunication.NetworkComm
 					string address = _ipAddress.AddressString;
 					string newAddress = "";
 					newAddress += int.Parse(address.Substring(0, first));
-					newAddress += '.' + int.Parse(address.Substring(first+1, (second - (first + 1))));
-					newAddress += '.' + int.Parse(address.Substring(second + 1, (third - (second + 1))));
-					newAddress += '.' + int.Parse(address.Substring(third + 1));
+					newAddress += "." + int.Parse(address.Substring(first+1, (second - (first + 1))));
+					newAddress += "." + int.Parse(address.Substring(second + 1, (third - (second + 1))));
+					newAddress += "." + int.Parse(address.Substring(third + 1));
 					_tcpClient.Connect(System.Net.IPAddress.Parse(newAddress), _tcpPort.Port); // connect with client (without closing socket) - blocking call 
 				}
 				else
