@@ -359,11 +359,11 @@ static int enum_entry(uint32_t hkey, int index, int want_dir, char *name, int *l
                 rc = ERROR_SUCCESS;
                 if (type) {
                     char *file = join(path, names[index]);
-                    FILE *f = fopen(file, "rb");
-                    if (!f || fscanf(f, "%d", type) != 1)
+                    unsigned char *data = NULL;
+                    int size;
+                    if (!read_value(file, type, &data, &size))
                         *type = 0;
-                    if (f)
-                        fclose(f);
+                    free(data);
                     free(file);
                 }
             }

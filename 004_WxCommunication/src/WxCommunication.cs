@@ -756,12 +756,12 @@ namespace WxCommunication
                     case CommType.serial:
                             return _serialPort.LastError;
                     case CommType.modem:
-                        if (_modemPort.IsOpen)
+                        if (_modemPort != null && _modemPort.IsOpen)
                             return _modemPort.LastError;
                         else
                             return WxError.WXERR_MODEMPORT_CLOSED;
                     case CommType.network:
-                        if (_networkPort.IsOpen)
+                        if (_networkPort != null && _networkPort.IsOpen)
                             return _networkPort.LastError;
                         else
                             return WxError.WXERR_NETWORKPORT_CLOSED;

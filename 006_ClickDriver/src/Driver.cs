@@ -268,8 +268,6 @@ namespace ClickDriver
 			{
 				if (_port == null)
 					return WxError.WXERR_INVALID;
-				if (_port.PortType == CommType.network && !_port.IsOpen)
-					return WxError.WXERR_NETWORKPORT_CLOSED;
 				return _port.LastError;
 			}
 		}
