@@ -204,5 +204,51 @@ namespace Tests
 				driver.CloseProgram();
 			}
 		}
+
+		[Fact]
+		public void InstallUploadsTheShippedFirmwareUnlessCanceled()
+		{
+			using (Bus bus = DriverTests.TwoDevices("COM6"))
+			{
+				Driver driver = DriverTests.Connected(bus, 7, 5);
+				UploadForm canceled = new UploadForm(ref driver, "WxConnectionJob.fw_" + DriverTests.Shipped + ".bin", "");
+				EventHandler cancel = delegate { Ui.Call(canceled, "CancelBtnClick", null, EventArgs.Empty); };
+				driver.UploadReady += cancel;
+				Ui.Call(canceled, "StartBtnClick", null, EventArgs.Empty);
+				driver.UploadReady -= cancel;
+				Assert.True(canceled._canceled);
+				Assert.Equal("Upgrade canceled.  Press Quit to exit.", Ui.Field<Label>(canceled, "_label").Text);
+				Assert.Contains("fw_" + DriverTests.Older + " ", bus.Ask("1:7 G Firmware"));
+				canceled.Dispose();
+
+				Translator translator = new Translator(ref driver);
+				UpgradeForm form = new UpgradeForm(ref translator, true, ref driver);
+				form.InitForm(0, 0);
+				Assert.False(form.Compatible);
+				bool started = false;
+				List<string> ends = new List<string>();
+				using (Ui.Answer(f =>
+				{
+					Button start = f is UploadForm ? Ui.Field<Button>(f, "_startBtn") : null;
+					if (start == null || !start.Enabled)
+						return;
+					if (start.Text != "Start")
+					{
+						ends.Add(start.Text + " " + Ui.Field<ProgressBar>(f, "_progressBar").Value);
+						start.PerformClick();
+					}
+					else if (!started)
+					{
+						started = true;
+						f.BeginInvoke((MethodInvoker)start.PerformClick);
+					}
+				}))
+					Ui.Call(form, "InstallBtnClick", null, EventArgs.Empty);
+				Assert.Equal(new[] { "OK 100" }, ends);
+				Assert.True(form.Compatible);
+				Assert.Contains("fw_" + DriverTests.Shipped + " ", bus.Ask("1:7 G Firmware"));
+				driver.CloseProgram();
+			}
+		}
 	}
 }

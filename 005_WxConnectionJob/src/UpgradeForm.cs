@@ -797,8 +797,18 @@ namespace WxConnectionJob
 			Refresh();
 		}
 		
+		/// <summary>
+		/// Uploads the shipped images to the connected device, then checks it again.
+		/// </summary>
 		private void InstallBtnClick(object sender, System.EventArgs e)
 		{
+			UploadForm uploadForm = new UploadForm(ref _driver, _dspFilename, _uploadFPGA ? _fpgaFilename : "");
+			uploadForm.StartPosition = FormStartPosition.Manual;
+			uploadForm.Location = Location;
+			uploadForm.ShowDialog(this);
+			uploadForm.Dispose();
+
+			RecheckBtnClick(sender, e);
 		}
 	}
 }

@@ -42,6 +42,11 @@ namespace WxConnectionJob
 			_fpgaFileName = fpgaFileName;
 			
 			_driver = driver;
+			_driver.UploadReady += new EventHandler(UploadReady);
+			_driver.UploadPacketsFinished += new EventHandler(UploadPacketsFinished);
+			_driver.UploadSensorReset += new EventHandler(UploadSensorReset);
+			_driver.UploadFinished += new EventHandler(UploadFinished);
+			_driver.UploadCanceled += new EventHandler(UploadCanceled);
 
 			// The bar runs from 0 to 100, so its value reads as a percentage.
 			_progressBar.Maximum = 100;
@@ -54,6 +59,11 @@ namespace WxConnectionJob
 		/// </summary>
 		protected override void Dispose( bool disposing )
 		{
+			_driver.UploadReady -= new EventHandler(UploadReady);
+			_driver.UploadPacketsFinished -= new EventHandler(UploadPacketsFinished);
+			_driver.UploadSensorReset -= new EventHandler(UploadSensorReset);
+			_driver.UploadFinished -= new EventHandler(UploadFinished);
+			_driver.UploadCanceled -= new EventHandler(UploadCanceled);
 			base.Dispose( disposing );
 		}
 		#region Windows Form Designer generated code
@@ -110,7 +120,7 @@ namespace WxConnectionJob
 
 		/// <summary>
 		/// Which image the status names depends only on _dspUpload, which starts false and is set
-		/// true once the FPGA phase finishes.
+		/// true once the FPGA phase finishes, or at Start when there is no FPGA image.
 		/// </summary>
 		private void UploadReady( object sender, EventArgs e)
 		{
@@ -143,6 +153,7 @@ namespace WxConnectionJob
 
 				System.Reflection.Assembly assembly = System.Reflection.Assembly.GetExecutingAssembly();
 				Stream dspStream = assembly.GetManifestResourceStream(_dspFileName);
+				_driver.UploadFirmware(dspStream, _dspFileName, _progressBar);
 			}
 			else
 			{
@@ -168,14 +179,29 @@ namespace WxConnectionJob
 		}
 		#endregion
 
+		/// <summary>
+		/// Starts the upload, the FPGA image first when there is one; once the upgrade has ended
+		/// the button reads OK or Quit and closes the dialog.
+		/// </summary>
 		private void StartBtnClick( object sender, EventArgs e)
 		{
-			
+			if( _startBtn.Text != "Start" )
+			{
+				Close();
+				return;
+			}
+			_startBtn.Enabled = false;
+			_cancelBtn.Enabled = true;
+			_dspUpload = _fpgaFileName == "";
+
+			string fileName = _dspUpload ? _dspFileName : _fpgaFileName;
+			System.Reflection.Assembly assembly = System.Reflection.Assembly.GetExecutingAssembly();
+			_driver.UploadFirmware(assembly.GetManifestResourceStream(fileName), fileName, _progressBar);
 		}
 
 		private void CancelBtnClick( object sender, EventArgs e)
 		{
-			
+			_driver._cancelUpload = true;
 		}
 	}
 

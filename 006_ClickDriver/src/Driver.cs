@@ -46,6 +46,16 @@ namespace ClickDriver
 		/// Raised on the search thread once it has stopped searching for a _pauseThread request.
 		/// </summary>
 		public event ThreadKillResponseHandler ThreadKillResponseEvent;
+		/// <summary>
+		/// Raised by UploadFirmware, on the caller's thread: ready before the first packet, packets
+		/// finished after the last, sensor reset once the device takes the end of the upload,
+		/// finished when it then reports the new version, canceled otherwise.
+		/// </summary>
+		public event EventHandler UploadReady;
+		public event EventHandler UploadPacketsFinished;
+		public event EventHandler UploadSensorReset;
+		public event EventHandler UploadFinished;
+		public event EventHandler UploadCanceled;
 
 		public DeviceList				_devices = new DeviceList();
 		public int						threadCount;
@@ -54,6 +64,10 @@ namespace ClickDriver
 		public volatile bool			_killThread;
 		public volatile bool			_autobaud;
 		public volatile bool			_connected;
+		/// <summary>
+		/// Set to stop a running UploadFirmware after its current packet.
+		/// </summary>
+		public volatile bool			_cancelUpload;
 		public int						destID;
 		public int						destSubnet;
 		public System.Timers.Timer		heartbeatTimer;
@@ -365,8 +379,8 @@ namespace ClickDriver
 		}
 
 		/// <summary>
-		/// Sends the shipped firmware image to the chosen device in packets, with a progress bar;
-		/// true when the device then reports the new version.
+		/// Sends the shipped firmware image to the chosen device, with a progress bar; true when
+		/// the device then reports the new version.
 		/// </summary>
 		public bool UpgradeClickDevice()
 		{
@@ -374,35 +388,65 @@ namespace ClickDriver
 			string name = FirmwareResource(out version);
 			if (name == null)
 				return false;
-			byte[] image;
-			using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(name))
-			{
-				image = new byte[stream.Length];
-				stream.Read(image, 0, image.Length);
-			}
-			OpenProgressBar(image.Length);
+			OpenProgressBar();
 			try
 			{
-				for (int offset = 0; offset < image.Length; offset += _packetSize)
-				{
-					int count = Math.Min(_packetSize, image.Length - offset);
-					string hex = BitConverter.ToString(image, offset, count).Replace("-", "");
-					if (Request("W " + offset + " " + hex) != "W " + offset)
-						return false;
-					UpdateProgressBar(offset + count);
-				}
-				string reply = Request("U " + version + " " + image.Length);
-				if (reply == null || !reply.StartsWith("U "))
-					return false;
+				return UploadFirmware(Assembly.GetExecutingAssembly().GetManifestResourceStream(name), name, _progressBar);
 			}
 			finally
 			{
 				CloseProgressBar();
 			}
-			return DeviceFirmwareVersion() == version;
 		}
 
-		private void OpenProgressBar(int maximum)
+		/// <summary>
+		/// Sends a firmware image, whose version is in its name after the last '_', to the chosen
+		/// device in packets, moving bar from 0 to 100, and ends the upload with that version;
+		/// true when the device then reports it. Raises the upload events on the way.
+		/// </summary>
+		public bool UploadFirmware(Stream stream, string name, ProgressBar bar)
+		{
+			string version = Path.GetFileNameWithoutExtension(name);
+			version = version.Substring(version.LastIndexOf('_') + 1);
+			byte[] image = new byte[stream.Length];
+			using (stream)
+				stream.Read(image, 0, image.Length);
+			_cancelUpload = false;
+			Raise(UploadReady, false);
+			for (int offset = 0; offset < image.Length; offset += _packetSize)
+			{
+				int count = Math.Min(_packetSize, image.Length - offset);
+				string hex = BitConverter.ToString(image, offset, count).Replace("-", "");
+				if (Request("W " + offset + " " + hex) != "W " + offset)
+					return Raise(UploadCanceled, false);
+				bar.Value = (offset + count) * 100 / image.Length;
+				bar.Refresh();
+				Application.DoEvents();
+				if (_cancelUpload)
+					return Raise(UploadCanceled, false);
+			}
+			Raise(UploadPacketsFinished, false);
+			string reply = Request("U " + version + " " + image.Length);
+			if (reply == null || !reply.StartsWith("U "))
+				return Raise(UploadCanceled, false);
+			Raise(UploadSensorReset, false);
+			if (DeviceFirmwareVersion() != version)
+				return Raise(UploadCanceled, false);
+			return Raise(UploadFinished, true);
+		}
+
+		/// <summary>
+		/// Raises one of the upload events and returns result.
+		/// </summary>
+		private bool Raise(EventHandler uploadEvent, bool result)
+		{
+			if (uploadEvent != null)
+				uploadEvent(this, EventArgs.Empty);
+			Application.DoEvents();
+			return result;
+		}
+
+		private void OpenProgressBar()
 		{
 			_progressForm = new Form();
 			_progressForm.Text = "Upgrading firmware";
@@ -413,16 +457,8 @@ namespace ClickDriver
 			_progressBar = new ProgressBar();
 			_progressBar.Location = new Point(8, 8);
 			_progressBar.Size = new Size(208, 20);
-			_progressBar.Maximum = maximum;
 			_progressForm.Controls.Add(_progressBar);
 			_progressForm.Show();
-			Application.DoEvents();
-		}
-
-		private void UpdateProgressBar(int value)
-		{
-			_progressBar.Value = value;
-			_progressForm.Refresh();
 			Application.DoEvents();
 		}
 
