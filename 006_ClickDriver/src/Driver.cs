@@ -325,10 +325,19 @@ namespace ClickDriver
 			foreach (string name in Assembly.GetExecutingAssembly().GetManifestResourceNames())
 				if (name.StartsWith(_firmwarePrefix))
 				{
-					version = name.Substring(_firmwarePrefix.Length, name.Length - _firmwarePrefix.Length - 4);
+					version = ImageVersion(name);
 					return name;
 				}
 			return null;
+		}
+
+		/// <summary>
+		/// The version in a firmware image's name, after its last '_' and before its extension.
+		/// </summary>
+		private static string ImageVersion(string name)
+		{
+			string version = Path.GetFileNameWithoutExtension(name);
+			return version.Substring(version.LastIndexOf('_') + 1);
 		}
 
 		/// <summary>
@@ -406,8 +415,7 @@ namespace ClickDriver
 		/// </summary>
 		public bool UploadFirmware(Stream stream, string name, ProgressBar bar)
 		{
-			string version = Path.GetFileNameWithoutExtension(name);
-			version = version.Substring(version.LastIndexOf('_') + 1);
+			string version = ImageVersion(name);
 			byte[] image = new byte[stream.Length];
 			using (stream)
 				stream.Read(image, 0, image.Length);
