@@ -64,12 +64,43 @@ namespace Tests
 				Assert.Equal("TWO\r", Receive(port));
 				Assert.Null(Receive(port));
 				Assert.Equal(WxError.WXERR_NETWORKPORT_TIMEOUT, port.LastError);
+				// A reply that is the terminator alone ends at once.
+				stream.Write(Bytes("\r"), 0, 1);
+				Assert.Equal("\r", Receive(port));
 			}
 			Assert.Equal(1, port.ClosePort());
 			Assert.False(port.IsOpen);
+			Assert.Equal(WxError.WXERR_NETWORKPORT_CLOSED, port.LastError);
+			Assert.Equal(0u, port.FlushRxBuffer());
 			Assert.Equal(0, port.Send(Bytes("X\r"), 0));
 			listener.Stop();
 			Assert.Equal(0, port.OpenPort());
+		}
+
+		[Fact]
+		public void NetworkPortReconnectsInTheBackgroundAndConnectsAgainAfterClosing()
+		{
+			int tcp = Env.FreeTcpPort();
+			// Nothing listens yet, so the first connect fails and the next opens are left to the
+			// reconnect thread.
+			NetworkPort port = new NetworkPort(Protocol.tcp, new WxCommunication.NetworkComm.IPAddress("127.000.000.010"),
+				new PortNumber(tcp.ToString()), 64, 64, 200, 0, 0, 13, 0, 13);
+			Assert.False(port.IsOpen);
+			TcpListener listener = new TcpListener(System.Net.IPAddress.Parse("127.0.0.10"), tcp);
+			listener.Start();
+			// The thread connects to the address as OpenPort normalised it: 127.0.0.10, not 127.0.0.8.
+			Assert.True(Ui.PumpUntil(port.OpenPort, 3000));
+			Assert.Equal(1, port.Send(Bytes("A\r"), 0));
+			using (TcpClient first = listener.AcceptTcpClient())
+				Assert.Equal("A\r", ReadFrom(first.GetStream(), 2));
+			Assert.True(port.ClosePort());
+
+			Assert.True(port.OpenPort());
+			Assert.Equal(1, port.Send(Bytes("B\r"), 0));
+			using (TcpClient second = listener.AcceptTcpClient())
+				Assert.Equal("B\r", ReadFrom(second.GetStream(), 2));
+			port.ClosePort();
+			listener.Stop();
 		}
 
 		[Fact]
@@ -94,6 +125,14 @@ namespace Tests
 				Assert.Equal("B2\r", Receive(port));
 				Assert.Null(Receive(port));
 				Assert.Equal(WxError.WXERR_SERIALPORT_TIMEOUT, port.LastError);
+				line.Write("\r");
+				Assert.Equal("\r", Receive(port));
+				// A new buffer size drops what was buffered, E5 here, and takes new data whole.
+				line.Write("D4\rE5\r");
+				Assert.Equal("D4\r", Receive(port));
+				port.RxBufSize = 16;
+				line.Write("F6\r");
+				Assert.Equal("F6\r", Receive(port));
 
 				// An open port takes a new rate and parity at once.
 				port.PortBaud = Baud.bps19200;
@@ -225,6 +264,8 @@ namespace Tests
 				WxCommPort port = new WxCommPort();
 				port.PortType = CommType.modem;
 				port.PortName = "COM5";
+				Assert.Equal(WxError.WXERR_MODEMPORT_CLOSED, port.LastError);
+				Assert.Equal(0, port.Send(Bytes("AT\r"), 0));
 				Assert.Equal(0, port.OpenPort());
 				Assert.False(port.IsOpen);
 			}

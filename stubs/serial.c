@@ -253,7 +253,8 @@ int EscapeCommFunction(intptr_t handle, uint32_t function)
     return 1;
 }
 
-/* Named events are shared: the same name gives the same handle, as it opens the same event. */
+/* Named events are shared: each CreateEvent of a name gives a handle of its own to the same event,
+ * so closing one handle leaves the others working. */
 static struct { char *name; int fd; } named[64];
 static pthread_mutex_t events_lock = PTHREAD_MUTEX_INITIALIZER;
 
@@ -273,6 +274,8 @@ intptr_t CreateEvent(void *security, int manual_reset, int initial_state, const 
                 break;
             }
     }
+    if (fd >= 0 && name)
+        fd = fcntl(fd, F_DUPFD_CLOEXEC, 0);
     pthread_mutex_unlock(&events_lock);
     return fd < 0 ? 0 : fd;
 }

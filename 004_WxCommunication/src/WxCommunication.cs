@@ -1002,7 +1002,7 @@ namespace WxCommunication
                     }
                     break;
                 case CommType.modem:
-                    if (_modemPort.IsOpen)
+                    if (_modemPort != null && _modemPort.IsOpen)
                     {
                         PortState oldState = _portState;
                         _portState = PortState.send;
@@ -1074,7 +1074,7 @@ namespace WxCommunication
                     }
                     break;
                 case CommType.modem:
-                    if (_modemPort.IsOpen)
+                    if (_modemPort != null && _modemPort.IsOpen)
                     {
                         PortState oldState = _portState;
                         _portState = PortState.receive;
@@ -1130,7 +1130,7 @@ namespace WxCommunication
                         return 0;
                     }
                 case CommType.modem:
-                    if (_modemPort.Close())
+                    if (_modemPort != null && _modemPort.Close())
                     {
                         _portState = PortState.closed;
                         return 1;
@@ -1181,7 +1181,9 @@ namespace WxCommunication
                     // buffer.
                     return 0;
                 case CommType.network:
-                    return _networkPort.FlushRx;
+                    if (_networkPort != null)
+                        return _networkPort.FlushRx;
+                    break;
             }
             return 0;
         }
@@ -1194,7 +1196,7 @@ namespace WxCommunication
         public bool ConnectModem()
         {
             // The modem object exists only after OpenPort has run with the modem type.
-            if (_portType == CommType.modem)
+            if (_portType == CommType.modem && _modemPort != null)
                 return _modemPort.StartModemConnection();
             else
                 return false;
@@ -1207,7 +1209,7 @@ namespace WxCommunication
         /// <returns>bool; true: connected, false: not connected</returns>
         public bool ModemConnectionComplete()
         {
-            if (_portType == CommType.modem)
+            if (_portType == CommType.modem && _modemPort != null)
                 return _modemPort.IsModemConnected();
             else
                 return false;

@@ -7,7 +7,7 @@ namespace WxCommunication.ModemComm
   {
     // Attributes ==============================
     private PhoneNumber _phoneNumber;  // Phone number of remote connection
-    private Dial _dialMode;                  // Dial mode: tone or pulse.
+    private Dial _dialMode;                  // Dial mode: manual or automatic.
     private string _initString = "ATL0E0V1\r";  // AT initialization string (default value)
 
     // Constructors ============================

@@ -94,9 +94,9 @@ namespace WxCommunication.NetworkComm
 			set 
 			{
                 _rxBufferSize = value;
-				// Assigning this allocates a new array, so any bytes still buffered are dropped
-				// and _prxBuffer is not reset.
+				// Assigning this allocates a new array, so any bytes still buffered are dropped.
 				_rxBuffer = new byte[_rxBufferSize];
+				_prxBuffer = 0;
 			}
 		}
 
@@ -183,7 +183,8 @@ namespace WxCommunication.NetworkComm
 						break;
 					}
 					// When the buffer is full, every byte shifts left by one so the oldest is
-					// dropped. The overwrite error is set and false is returned.
+					// dropped and the new byte takes the last place. The overwrite error is set
+					// and false is returned.
 					if (_prxBuffer >= _rxBufferSize)
 					{
 						for (ctr=0; ctr < (int)_rxBufferSize-1; ctr++)
@@ -191,6 +192,7 @@ namespace WxCommunication.NetworkComm
 							_rxBuffer[ctr] = _rxBuffer[ctr+1];
 						}
 						_prxBuffer = _rxBufferSize-1;
+						_rxBuffer[_prxBuffer++] = newData[0];
 						_lastError = WxError.WXERR_BUFFER_DATA_OVERWRITE;
 						return false;
 					}
@@ -242,8 +244,10 @@ namespace WxCommunication.NetworkComm
 		{
 			if (_isOpen) return false;
 			
-			// A new TcpClient is created on every open attempt.
-			_tcpClient = new TcpClient();
+			// A new TcpClient is created on every open attempt, unless the reconnect thread is
+			// still connecting one or has connected it.
+			if (_reconnectThread == null && !_portIsOpen)
+				_tcpClient = new TcpClient();
 
 			// get the status of the port
 			_reconnectMutex.WaitOne();
@@ -287,6 +291,8 @@ namespace WxCommunication.NetworkComm
 					newAddress += "." + int.Parse(address.Substring(first+1, (second - (first + 1))));
 					newAddress += "." + int.Parse(address.Substring(second + 1, (third - (second + 1))));
 					newAddress += "." + int.Parse(address.Substring(third + 1));
+					// Kept normalized, so the reconnect thread connects to the same host.
+					_ipAddress = new IPAddress(newAddress);
 					_tcpClient.Connect(System.Net.IPAddress.Parse(newAddress), _tcpPort.Port); // connect with client (without closing socket) - blocking call 
 				}
 				else
@@ -360,8 +366,11 @@ namespace WxCommunication.NetworkComm
 		{
 			_reconnectMutex.WaitOne();  
 			// The stop request is set before the open check, so a running reconnect loop ends even
-			// when the port was never opened.
+			// when the port was never opened. A connection the thread made counts as open, and
+			// its flag is cleared so the next OpenPort connects again.
 			_stopThread = true;		
+			_isOpen = _isOpen || _portIsOpen;
+			_portIsOpen = false;
 			_reconnectMutex.ReleaseMutex();
 
 			if (!_isOpen) return false;
@@ -385,7 +394,6 @@ namespace WxCommunication.NetworkComm
 		{
 			byte b1 = 0;
 			byte b = 0;
-			_portInError = false;
 			_lastError = WxError.WXERR_SUCCESS;
 			if (!IsOpen)
 			{
@@ -394,6 +402,7 @@ namespace WxCommunication.NetworkComm
 					_lastError = WxError.WXERR_NETWORKPORT_ERROR;
 				return 0;
 			}
+			_portInError = false;
 
 			int numBytes = txBuf.GetLength(0);
 			// A count of zero means the whole array. A count larger than the array is clipped to
@@ -531,10 +540,10 @@ namespace WxCommunication.NetworkComm
 
 						if ((numRx+(uint)ctr) != count)
 						{
-							// A terminator ends the read only when the byte before it is neither
-							// the escape byte nor zero. Because the loop increments after stopRx
-							// is set, the terminator is copied too.
-							if ((_rxTerminator != 0) && (b == _rxTerminator) && (b1 != _rxEscChar) && (b1 != 0))
+							// A terminator ends the read unless an escape byte is set and comes
+							// just before it. Because the loop increments after stopRx is set, the
+							// terminator is copied too.
+							if ((_rxTerminator != 0) && (b == _rxTerminator) && ((_rxEscChar == 0) || (b1 != _rxEscChar)))
 								stopRx = true;
 						}
                         else

@@ -142,6 +142,7 @@ namespace WxCommunication.SerialComm
 			set {
 				_rxBufferSize = value;
 				_rxBuffer = new byte[_rxBufferSize];
+				_prxBuffer = 0;
 			}
 		}
 		public byte RxTerminator{
@@ -384,6 +385,10 @@ namespace WxCommunication.SerialComm
 			// Only an open port is closed. Calling this more than once has no further effect.
 			if( _isOpen )
 			ClosePort();
+			if( _closeEvent != IntPtr.Zero ){
+				CommAPI.CloseHandle(_closeEvent);
+				_closeEvent = IntPtr.Zero;
+			}
 		}
 
 		~SerialPort(){
@@ -799,11 +804,9 @@ namespace WxCommunication.SerialComm
   						c = _rxBuffer[i];			// store current received character
 						// catch the buffer end before something bad happens
 						if(recvd+i != count){
-							// A terminator ends reception only if the byte before it is not the
-							// escape character and is not zero. A terminator that is the very
-							// first byte seen, or that follows a zero byte, is therefore copied as
-							// ordinary data.
-							if ((_rxTerminator != 0) && (c == _rxTerminator) && (b != _rxEscChar) && (b != 0))
+							// A terminator ends reception unless an escape character is set and
+							// comes just before it.
+							if ((_rxTerminator != 0) && (c == _rxTerminator) && ((_rxEscChar == 0) || (b != _rxEscChar)))
 	  							full = true;
 						}
 						else{
