@@ -29,10 +29,19 @@ namespace Tests
 			Assert.Equal(new[] { "COM3", "COM11" }, Items(Ui.Field<ComboBox>(session, "_comPortCBox")));
 			Assert.Equal("COM3", session._firstPort);
 			Ui.Field<ComboBox>(session, "_baudCBox").SelectedItem = "19200 bps";
+			Ui.Field<ComboBox>(session, "_targetCBox").SelectedItem = "Single Node";
+			TextBox timeout = Ui.Field<TextBox>(session, "_timeoutTxt");
+			timeout.Text = "3x00";
+			Assert.Equal("300", timeout.Text);
+			// An emptied box takes its default.
+			timeout.Text = "";
+			Ui.Field<TextBox>(session, "_bufferSzTxt").Text = "2x048";
 			Ui.Call(session, "OkBtnClick", null, EventArgs.Empty);
 			Assert.Equal("COM3", session._dynamicSettings.portNum);
 			Assert.Equal("19200", session._dynamicSettings.baudrate);
 			Assert.Equal("500", session._dynamicSettings.timeout);
+			Assert.Equal("2048", session._dynamicSettings.bufferSz);
+			Assert.Equal("single", session._dynamicSettings.targetNet);
 			Assert.Equal("", registry.GetString(HKCU, SerialKey, "Port"));
 
 			SerialSettingsForm defaults = new SerialSettingsForm(0, 0, true);
@@ -106,6 +115,15 @@ namespace Tests
 				job.HomepageMaintenance(ref suspend);
 				Assert.Equal("Communication (Device 00042)", job.HomepageString);
 				Assert.True(driver.heartbeatTimer.Enabled);
+				// The compatibility dialog asks to suspend the monitoring, then to resume it.
+				UpgradeForm upgrade = Ui.Field<UpgradeForm>(job, "_upgradeForm");
+				upgrade.SuspendPing = true;
+				job.HomepageMaintenance(ref suspend);
+				Assert.Contains("monitor suspended", job.HomepageString);
+				Assert.False(driver.heartbeatTimer.Enabled);
+				upgrade.SuspendPing = false;
+				job.HomepageMaintenance(ref suspend);
+				Assert.True(driver.heartbeatTimer.Enabled);
 				driver.CloseProgram();
 				job.KillTheJob();
 			}
@@ -135,9 +153,11 @@ namespace Tests
 						f.BeginInvoke((MethodInvoker)delegate { Ui.Field<Button>(f, "_connectBtn").PerformClick(); });
 					}
 					SelectDevice(f, 7);
+					// The search thread's stop is answered on the dialog's own thread, so the
+					// prompt is too.
 					if (Ui.IsMessageBox(f))
 					{
-						answered.Add(f.Text);
+						answered.Add(f.InvokeRequired ? "prompt off the UI thread" : f.Text);
 						Ui.Press(f, "No");
 					}
 					if (f is UpgradeForm)
@@ -180,6 +200,9 @@ namespace Tests
 			Ui.Field<ComboBox>(settings, "_baudCBox").SelectedItem = "9600 bps";
 			Assert.Empty(selection._deviceList.Items);
 			Assert.Equal(0, driver._devices.DeviceCount);
+			// A search that stops while the dialog is not shown leaves it for the next Connect.
+			driver._pauseThread = true;
+			Assert.False(Ui.PumpUntil(() => selection.IsDisposed, 500));
 			driver.CloseProgram();
 		}
 
@@ -201,6 +224,8 @@ namespace Tests
 				Assert.False(form.Compatible);
 				Assert.Equal("11", Ui.Field<Label>(form, "_fpga1Lbl").Text);
 				Assert.Equal("12", Ui.Field<Label>(form, "_fpga2Lbl").Text);
+				// A dialog never shown disposes cleanly.
+				new UpgradeForm(ref translator, true, ref driver).Dispose();
 				driver.CloseProgram();
 			}
 		}

@@ -52,7 +52,7 @@ namespace Tests
 				Directory.Delete(key, true);
 			Directory.CreateDirectory(key);
 			for (int i = 0; i < ports.Length; i++)
-				File.WriteAllText(Path.Combine(key, "Serial" + i), "1\n" + ports[i]);
+				File.WriteAllText(Path.Combine(key, "Serial" + i), "1\n" + ports[i] + "\0");
 		}
 
 		public static void ClearKey(string path)

@@ -10,8 +10,10 @@
  *   mkdir -p "$CLICK_REGISTRY_DIR/HKEY_LOCAL_MACHINE/Hardware/DeviceMap/SerialComm"
  *   printf '1\nCOM3' > "$CLICK_REGISTRY_DIR/HKEY_LOCAL_MACHINE/Hardware/DeviceMap/SerialComm/Serial0"
  * As on Windows, key and value names are found whatever their case, and empty parts of a key
- * path (a trailing backslash) are ignored. A string value that was stored without a terminating
- * NUL is read back with one, as the ANSI calls return it.
+ * path (a trailing backslash) are ignored. A value is read back with exactly the bytes it was
+ * stored with, so a string stored without a terminating NUL comes back without one. Key handles
+ * are pointer-sized, as HKEY is; the predefined roots arrive sign-extended and are known by their
+ * low 32 bits.
  */
 #include <ctype.h>
 #include <dirent.h>
@@ -142,7 +144,7 @@ static char *resolve(uint32_t hkey, const char *subkey, int create, int *created
     return path;
 }
 
-static int new_handle(char *path, uint32_t *phkey)
+static int new_handle(char *path, intptr_t *phkey)
 {
     for (int i = 0; i < MAX_KEYS; i++)
         if (!open_keys[i]) {
@@ -154,7 +156,7 @@ static int new_handle(char *path, uint32_t *phkey)
     return ERROR_ACCESS_DENIED;
 }
 
-int RegOpenKeyEx(uint32_t hkey, const char *subkey, int options, int sam, uint32_t *phkey)
+int RegOpenKeyEx(intptr_t hkey, const char *subkey, int options, int sam, intptr_t *phkey)
 {
     int rc = ERROR_FILE_NOT_FOUND;
     pthread_mutex_lock(&lock);
@@ -165,8 +167,8 @@ int RegOpenKeyEx(uint32_t hkey, const char *subkey, int options, int sam, uint32
     return rc;
 }
 
-int RegCreateKeyEx(uint32_t hkey, const char *subkey, int reserved, char *key_class, int options,
-                   int sam, void *security, uint32_t *phkey, uint32_t *disposition)
+int RegCreateKeyEx(intptr_t hkey, const char *subkey, int reserved, char *key_class, int options,
+                   int sam, void *security, intptr_t *phkey, uint32_t *disposition)
 {
     int rc = ERROR_ACCESS_DENIED, created = 0;
     pthread_mutex_lock(&lock);
@@ -179,8 +181,9 @@ int RegCreateKeyEx(uint32_t hkey, const char *subkey, int reserved, char *key_cl
     return rc;
 }
 
-int RegCloseKey(uint32_t hkey)
+int RegCloseKey(intptr_t handle)
 {
+    uint32_t hkey = (uint32_t)handle;
     int rc = ERROR_INVALID_HANDLE;
     pthread_mutex_lock(&lock);
     if (root_name(hkey))
@@ -222,7 +225,7 @@ static void free_names(char **names, int count)
     free(names);
 }
 
-int RegDeleteKey(uint32_t hkey, const char *subkey)
+int RegDeleteKey(intptr_t hkey, const char *subkey)
 {
     int rc = ERROR_FILE_NOT_FOUND;
     pthread_mutex_lock(&lock);
@@ -267,12 +270,10 @@ static int read_value(const char *file, int *type, unsigned char **data, int *si
     *data = malloc(length + 1);
     *size = (int)fread(*data, 1, length, f);
     fclose(f);
-    if (*type == REG_SZ && (*size == 0 || (*data)[*size - 1] != 0))
-        (*data)[(*size)++] = 0;
     return 1;
 }
 
-int RegQueryValueEx(uint32_t hkey, const char *name, int reserved, int *type, unsigned char *data, int *cb)
+int RegQueryValueEx(intptr_t hkey, const char *name, int reserved, int *type, unsigned char *data, int *cb)
 {
     int rc = ERROR_INVALID_HANDLE, value_type = 0, size = 0;
     unsigned char *bytes = NULL;
@@ -299,7 +300,7 @@ int RegQueryValueEx(uint32_t hkey, const char *name, int reserved, int *type, un
     return rc;
 }
 
-int RegSetValueEx(uint32_t hkey, const char *name, uint32_t reserved, uint32_t type,
+int RegSetValueEx(intptr_t hkey, const char *name, uint32_t reserved, uint32_t type,
                   const unsigned char *data, uint32_t cb)
 {
     int rc = ERROR_INVALID_HANDLE;
@@ -325,7 +326,7 @@ int RegSetValueEx(uint32_t hkey, const char *name, uint32_t reserved, uint32_t t
     return rc;
 }
 
-int RegDeleteValue(uint32_t hkey, const char *name)
+int RegDeleteValue(intptr_t hkey, const char *name)
 {
     int rc = ERROR_INVALID_HANDLE;
     pthread_mutex_lock(&lock);
@@ -375,13 +376,13 @@ static int enum_entry(uint32_t hkey, int index, int want_dir, char *name, int *l
     return rc;
 }
 
-int RegEnumKeyEx(int hkey, int index, char *name, int *length, int reserved, int key_class,
+int RegEnumKeyEx(intptr_t hkey, int index, char *name, int *length, int reserved, int key_class,
                  int class_length, int last_write_time)
 {
     return enum_entry((uint32_t)hkey, index, 1, name, length, NULL);
 }
 
-int RegEnumValue(int hkey, int index, char *name, int *length, int reserved, int *type,
+int RegEnumValue(intptr_t hkey, int index, char *name, int *length, int reserved, int *type,
                  unsigned char data, int data_length)
 {
     return enum_entry((uint32_t)hkey, index, 0, name, length, type);

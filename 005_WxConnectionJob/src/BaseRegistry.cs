@@ -62,65 +62,65 @@ namespace WxConnectionJob
 		/// between them on _fullFramework alone.
 		/// </summary>
 		[DllImport("coredll.dll", EntryPoint = "RegCreateKeyEx", SetLastError = true)]
-		public static extern int RegCreateKeyEx(uint hKey, 
+		public static extern int RegCreateKeyEx(IntPtr hKey, 
 			string lpSubKey,int reserved, StringBuilder keyClass, int ulOptions, 
-			int samDesired, IntPtr securityAttributes, ref uint phkResult, 
+			int samDesired, IntPtr securityAttributes, ref IntPtr phkResult, 
 			ref uint disposition);
 
 		[DllImport("coredll.dll", EntryPoint = "RegDeleteKey", SetLastError = true)]
-		public static extern int RegDeleteKey(uint hKey, string subKeyName);
+		public static extern int RegDeleteKey(IntPtr hKey, string subKeyName);
 
 		[DllImport("coredll.dll", EntryPoint = "RegOpenKeyEx", SetLastError = true)]
-		public static extern int RegOpenKeyEx(uint hKey, string lpSubKey,
-			int ulOptions, int samDesired, ref uint phkResult);
+		public static extern int RegOpenKeyEx(IntPtr hKey, string lpSubKey,
+			int ulOptions, int samDesired, ref IntPtr phkResult);
 			
 		[DllImport("coredll.dll", EntryPoint = "RegCloseKey", SetLastError = true)]
-		public static extern int RegCloseKey(uint hKey);
+		public static extern int RegCloseKey(IntPtr hKey);
 
 		[DllImport("coredll.dll", EntryPoint = "RegQueryValueEx", SetLastError = true)]
-		public static extern int RegQueryValueEx(uint hKey, string lpValueName,
+		public static extern int RegQueryValueEx(IntPtr hKey, string lpValueName,
 			int lpReserved, out int lpType, byte[] lpData, ref int lpcbData);
 
 		[DllImport("coredll.dll", EntryPoint = "RegSetValueEx", SetLastError = true)]
-		public static extern int RegSetValueEx(uint hKey, string lpValueName,
+		public static extern int RegSetValueEx(IntPtr hKey, string lpValueName,
 			uint Reserved, uint dwType, byte[] lpData, uint cbData);
 
 		[DllImport("coredll.dll", EntryPoint = "RegDeleteValue", SetLastError = true)]
-		public static extern int RegDeleteValue(uint hKey, string valueName);
+		public static extern int RegDeleteValue(IntPtr hKey, string valueName);
 		
 		#endregion
 
 		#region [.Advapi32 API.]
 
 		[DllImport("Advapi32.dll", EntryPoint = "RegCreateKeyEx", SetLastError = true)]
-		public static extern int FullRegCreateKeyEx(uint hKey, 
+		public static extern int FullRegCreateKeyEx(IntPtr hKey, 
 			string lpSubKey,int reserved, StringBuilder keyClass, int ulOptions, 
-			int samDesired, IntPtr securityAttributes, ref uint phkResult, 
+			int samDesired, IntPtr securityAttributes, ref IntPtr phkResult, 
 			ref uint disposition);
 
 		[DllImport("Advapi32.dll", EntryPoint = "RegDeleteKey", SetLastError = true)]
-		public static extern int FullRegDeleteKey(uint hKey, string subKeyName);
+		public static extern int FullRegDeleteKey(IntPtr hKey, string subKeyName);
 
 		[DllImport("Advapi32.dll", EntryPoint = "RegOpenKeyEx", SetLastError = true)]
-		public static extern int FullRegOpenKeyEx(uint hKey, string lpSubKey,
-			int ulOptions, int samDesired, ref uint phkResult);
+		public static extern int FullRegOpenKeyEx(IntPtr hKey, string lpSubKey,
+			int ulOptions, int samDesired, ref IntPtr phkResult);
 			
 		[DllImport("Advapi32.dll", EntryPoint = "RegCloseKey", SetLastError = true)]
-		public static extern int FullRegCloseKey(uint hKey);
+		public static extern int FullRegCloseKey(IntPtr hKey);
 
 		[DllImport("Advapi32.dll", EntryPoint = "RegQueryValueEx", SetLastError = true)]
-		public static extern int FullRegQueryValueEx(uint hKey, string lpValueName,
+		public static extern int FullRegQueryValueEx(IntPtr hKey, string lpValueName,
 			int lpReserved, out int lpType, byte[] lpData, ref int lpcbData);
 
 		[DllImport("Advapi32.dll", EntryPoint = "RegSetValueEx", SetLastError = true)]
-		public static extern int FullRegSetValueEx(uint hKey, string lpValueName,
+		public static extern int FullRegSetValueEx(IntPtr hKey, string lpValueName,
 			uint Reserved, uint dwType, byte[] lpData, uint cbData);
 
 		[DllImport("Advapi32.dll", EntryPoint = "RegDeleteValue", SetLastError = true)]
-		public static extern int FullRegDeleteValue(uint hKey, string valueName);
+		public static extern int FullRegDeleteValue(IntPtr hKey, string valueName);
 
 		[DllImport("Advapi32.dll", EntryPoint = "RegEnumKeyEx", SetLastError = true)]
-		public static extern int FullRegEnumKeyEx(int hKey, int dwIndex,
+		public static extern int FullRegEnumKeyEx(IntPtr hKey, int dwIndex,
 			StringBuilder lpName, ref int lpcName, int lpReserved,
 			int lpClass, int lpcbClass, int lpftLastWriteTime);
 
@@ -129,18 +129,18 @@ namespace WxConnectionJob
 		#region [.Enumerate API Definitions.]
 		//CE Registry enumeration
 		[DllImport("coredll.dll", EntryPoint = "RegEnumKeyEx")]
-		public static extern int RegEnumKeyEx(int hKey, int dwIndex,
+		public static extern int RegEnumKeyEx(IntPtr hKey, int dwIndex,
 			StringBuilder lpName, ref int lpcName, int lpReserved,
 			int lpClass, int lpcbClass, int lpftLastWriteTime);
 
 		//XP Registry enumeration for values
 		[DllImport("advapi32.dll", EntryPoint = "RegEnumValue")]
-		public static extern int FullRegEnumValue(int hKey, int dwIndex,
+		public static extern int FullRegEnumValue(IntPtr hKey, int dwIndex,
 			StringBuilder lpValueName, ref int lpcbValueName, int lpReserved,
 			ref int lpType, byte lpData, int lpcbData);
 		//CE Registry enumeration for values
 		[DllImport("coredll.dll", EntryPoint = "RegEnumValue")]
-		public static extern int RegEnumValue(int hKey, int dwIndex,
+		public static extern int RegEnumValue(IntPtr hKey, int dwIndex,
 			StringBuilder lpValueName, ref int lpcbValueName, int lpReserved,
 			ref int lpType, byte lpData, int lpcbData);
 			#endregion
@@ -161,15 +161,15 @@ namespace WxConnectionJob
 
 		public uint OpenKey(uint rootKey, string keyName)
 		{
-			uint keyOut=0;
+			IntPtr keyOut=IntPtr.Zero;
 			int retcode = -1;
 
-			// Desktop opens with KEY_ALL_ACCESS; the CE path passes 0 as the access mask.
-			if(_fullFramework) retcode = FullRegOpenKeyEx(rootKey, keyName, 0, (int)KEY_ALL_ACCESS, ref keyOut);
-			else retcode = RegOpenKeyEx(rootKey, keyName, 0, 0, ref keyOut);
+			// Desktop opens with KEY_READ, enough to enumerate; the CE path passes 0 as the access mask.
+			if(_fullFramework) retcode = FullRegOpenKeyEx((IntPtr)(int)rootKey, keyName, 0, (int)KEY_READ, ref keyOut);
+			else retcode = RegOpenKeyEx((IntPtr)(int)rootKey, keyName, 0, 0, ref keyOut);
 	
 			if(retcode == ERROR_SUCCESS)
-				return keyOut;
+				return (uint)(int)keyOut;
 
 			// Zero doubles as the failure result, so callers must test for 0 before using the
 			// handle; CloseKey already ignores 0.
@@ -183,8 +183,8 @@ namespace WxConnectionJob
 		{
 			if(hKey != 0u)
 			{
-				if(_fullFramework) FullRegCloseKey(hKey);
-				else RegCloseKey(hKey);
+				if(_fullFramework) FullRegCloseKey((IntPtr)(int)hKey);
+				else RegCloseKey((IntPtr)(int)hKey);
 			}
 		}
 
@@ -193,9 +193,9 @@ namespace WxConnectionJob
 		/// </summary>
 		public int DeleteKey(uint hKey, string subKeyName)
 		{
-			if(_fullFramework) return FullRegDeleteKey(hKey, subKeyName);
+			if(_fullFramework) return FullRegDeleteKey((IntPtr)(int)hKey, subKeyName);
 
-			return RegDeleteKey(hKey, subKeyName);
+			return RegDeleteKey((IntPtr)(int)hKey, subKeyName);
 		}
 
 		/// <summary>
@@ -213,9 +213,9 @@ namespace WxConnectionJob
 					if(_fullFramework)
 					{
 						// The desktop path writes strings as ASCII bytes, so each byte becomes one
-						// char; the last byte is skipped as the terminator, e.g. 5 bytes "COM1\0"
-						// give "COM1".
-						for(int i=0;i<(byteData.Length-1);i++)
+						// char; a terminator, if stored, is trimmed below, e.g. 5 bytes "COM1\0"
+						// and 4 bytes "COM1" both give "COM1".
+						for(int i=0;i<byteData.Length;i++)
 							strData=strData + Convert.ToChar(byteData[i]);
 					}
 					else
@@ -254,13 +254,13 @@ namespace WxConnectionJob
 		public byte[] GetValue(uint rootKey, string keyName, string valueName)
 		{
 			byte[] byteData = null;
-			uint hKey = 0;
+			IntPtr hKey = IntPtr.Zero;
 			int retcode = -1;
 
 			try
 			{
-				if(_fullFramework) retcode = FullRegOpenKeyEx(rootKey, keyName, 0, (int)KEY_ALL_ACCESS, ref hKey);
-				else retcode = RegOpenKeyEx(rootKey, keyName, 0, 0, ref hKey);
+				if(_fullFramework) retcode = FullRegOpenKeyEx((IntPtr)(int)rootKey, keyName, 0, (int)KEY_READ, ref hKey);
+				else retcode = RegOpenKeyEx((IntPtr)(int)rootKey, keyName, 0, 0, ref hKey);
 	
 				if (retcode == ERROR_SUCCESS)
 				{
@@ -287,7 +287,7 @@ namespace WxConnectionJob
 			{
 				// Runs on every exit, including the early null return, so the opened key is always
 				// closed.
-				if(hKey != 0)
+				if(hKey != IntPtr.Zero)
 					if(_fullFramework) FullRegCloseKey(hKey);
 					else RegCloseKey(hKey);
 			}
@@ -301,13 +301,13 @@ namespace WxConnectionJob
 		/// </summary>
 		public int DeleteValue(uint rootKey, string keyName, string valueName)
 		{
-			uint hKey=0;
+			IntPtr hKey=IntPtr.Zero;
 			int retcode= -1;
 
 			try
 			{
-				if(_fullFramework) retcode = FullRegOpenKeyEx(rootKey, keyName, 0, (int)KEY_ALL_ACCESS, ref hKey);
-				else retcode = RegOpenKeyEx(rootKey, keyName, 0, 0, ref hKey);
+				if(_fullFramework) retcode = FullRegOpenKeyEx((IntPtr)(int)rootKey, keyName, 0, (int)KEY_ALL_ACCESS, ref hKey);
+				else retcode = RegOpenKeyEx((IntPtr)(int)rootKey, keyName, 0, 0, ref hKey);
 	
 				if( retcode == ERROR_SUCCESS )
 				{
@@ -321,7 +321,7 @@ namespace WxConnectionJob
 			}
 			finally
 			{
-				if( hKey != 0 )
+				if( hKey != IntPtr.Zero )
 					if(_fullFramework) FullRegCloseKey(hKey);
 					else RegCloseKey(hKey);
 			}
@@ -332,7 +332,7 @@ namespace WxConnectionJob
 		/// </summary>
 		public void SetString(uint rootKey, string keyName, string valueName, string val)
 		{
-			uint hKey=0;
+			IntPtr hKey=IntPtr.Zero;
 			int retcode = -1;
 			uint hResult = 0;
 
@@ -340,8 +340,8 @@ namespace WxConnectionJob
 			{
 				// Creates the key path if absent, so writes never fail just because the key is
 				// new.
-				if(_fullFramework) retcode = FullRegCreateKeyEx(rootKey, keyName, 0, null, 0, (int)KEY_ALL_ACCESS, IntPtr.Zero, ref hKey, ref hResult);
-				else retcode = RegCreateKeyEx(rootKey, keyName, 0, null, 0, 0, IntPtr.Zero, ref hKey, ref hResult);
+				if(_fullFramework) retcode = FullRegCreateKeyEx((IntPtr)(int)rootKey, keyName, 0, null, 0, (int)KEY_ALL_ACCESS, IntPtr.Zero, ref hKey, ref hResult);
+				else retcode = RegCreateKeyEx((IntPtr)(int)rootKey, keyName, 0, null, 0, 0, IntPtr.Zero, ref hKey, ref hResult);
 	
 				if(retcode == ERROR_SUCCESS)
 					if(hResult == REG_CREATED_NEW_KEY || hResult == REG_OPENED_EXISTING_KEY)
@@ -362,7 +362,7 @@ namespace WxConnectionJob
 			}
 			finally
 			{
-				if(hKey != 0)
+				if(hKey != IntPtr.Zero)
 					if(_fullFramework) FullRegCloseKey(hKey);
 					else RegCloseKey(hKey);
 			}
@@ -373,14 +373,14 @@ namespace WxConnectionJob
 		/// </summary>
 		public void SetInt(uint rootKey, string keyName, string valueName, int val)
 		{
-			uint hKey=0;
+			IntPtr hKey=IntPtr.Zero;
 			int retcode = -1;
 			uint hResult = 0;
 
 			try
 			{
-				if(_fullFramework) retcode = FullRegCreateKeyEx(rootKey, keyName, 0, null, 0, (int)KEY_ALL_ACCESS, IntPtr.Zero, ref hKey, ref hResult);
-				else retcode = RegCreateKeyEx(rootKey, keyName, 0, null, 0, 0, IntPtr.Zero, ref hKey, ref hResult);
+				if(_fullFramework) retcode = FullRegCreateKeyEx((IntPtr)(int)rootKey, keyName, 0, null, 0, (int)KEY_ALL_ACCESS, IntPtr.Zero, ref hKey, ref hResult);
+				else retcode = RegCreateKeyEx((IntPtr)(int)rootKey, keyName, 0, null, 0, 0, IntPtr.Zero, ref hKey, ref hResult);
 	
 				if(retcode == ERROR_SUCCESS)
 					if(hResult == REG_CREATED_NEW_KEY || hResult == REG_OPENED_EXISTING_KEY)
@@ -394,7 +394,7 @@ namespace WxConnectionJob
 			}
 			finally
 			{
-				if(hKey != 0)
+				if(hKey != IntPtr.Zero)
 					if(_fullFramework) FullRegCloseKey(hKey);
 					else RegCloseKey(hKey);
 			}
@@ -416,8 +416,8 @@ namespace WxConnectionJob
 			{
 				// Enumerates by index until the call returns nonzero, which also ends the loop on
 				// any error, not only on no more items.
-				if(_fullFramework) retValue=FullRegEnumValue(key,i,name,ref size,0,ref type,0,0);
-				else retValue=RegEnumValue(key,i,name,ref size,0,ref type,0,0);
+				if(_fullFramework) retValue=FullRegEnumValue((IntPtr)key,i,name,ref size,0,ref type,0,0);
+				else retValue=RegEnumValue((IntPtr)key,i,name,ref size,0,ref type,0,0);
 
 				if(retValue==0)
 				{
@@ -445,8 +445,8 @@ namespace WxConnectionJob
 	  
 			do
 			{
-				if(_fullFramework) retValue=FullRegEnumKeyEx(key,i,name,ref size,0,0,0,0);
-				else retValue=RegEnumKeyEx(key,i,name,ref size,0,0,0,0);
+				if(_fullFramework) retValue=FullRegEnumKeyEx((IntPtr)key,i,name,ref size,0,0,0,0);
+				else retValue=RegEnumKeyEx((IntPtr)key,i,name,ref size,0,0,0,0);
 
 				if(retValue==0)
 				{

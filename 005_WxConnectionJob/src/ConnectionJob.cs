@@ -118,19 +118,12 @@ namespace WxConnectionJob
 				if(suspend == true && _serialForm.DoPing == false) 
 					return;
 
-				// Otherwise the request is derived from DoPing, so each call flips monitoring
-				// between on and off.
-				if(_serialForm.DoPing == true)
-					suspend=false;
-				else
-					suspend=true;
-
 				//Process request to suspend monitoring
 				if(suspend == true)
 				{
 					_serialForm.DoPing=false;
 
-					_homepageString += "monitor suspended";
+					_homepageString += " (monitor suspended)";
 				}
 				else
 				{

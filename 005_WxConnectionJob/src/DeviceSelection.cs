@@ -187,16 +187,25 @@ namespace WxConnectionJob
 
 		/// <summary>
 		/// Runs after the search thread reports it has paused; _restartFlag and _okPressed decide
-		/// whether this was a restart, a Select or a close.
+		/// whether this was a restart, a Select or a close. A restart only clears the flag on the
+		/// search thread, since the UI thread waits on it; the rest is handed to the UI thread
+		/// while the dialog is shown.
 		/// </summary>
 		public 
 			void KillThreadResponse(object sender, EventArgs e){
+			if (!_restartFlag && InvokeRequired && IsHandleCreated)
+			{
+				BeginInvoke(new ClickDriver.Driver.ThreadKillResponseHandler(KillThreadResponse), new object[] { sender, e });
+				return;
+			}
 			if (!_restartFlag)
 			{
 				if (!_okPressed)
 				{
-					// Without Select, a stop of the search simply closes the dialog.
-					Close();
+					// Without Select, a stop of the search simply closes the dialog, unless it is
+					// closed already: Close then disposes it, and the next Connect cannot show it.
+					if (Visible)
+						Close();
 					return;
 				}
 							   

@@ -98,6 +98,7 @@ namespace WxConnectionJob
 
 		protected override void Dispose( bool disposing )
 		{
+			_g.Dispose();
 			base.Dispose(disposing);
 		}
 
@@ -790,8 +791,8 @@ namespace WxConnectionJob
             string text = _timeoutTxt.Text;
             string new_str;
             int num = 0;
-            // Any non-digit found in the text is appended, so Trim removes every non-digit
-            // character at either end.
+            // Any non-digit found in the text is appended, so splitting on these characters
+            // and joining the pieces removes every non-digit character.
             string strippedChars = "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuv";
             for (int i = 0; i < text.Length; i++)
             {
@@ -800,7 +801,7 @@ namespace WxConnectionJob
             }
             if (text.Length > 0)
             {
-                new_str = text.Trim(strippedChars.ToCharArray());
+                new_str = string.Concat(text.Split(strippedChars.ToCharArray()));
                 if (new_str.Length > 0)
                 {
                     num = Convert.ToInt32(new_str, 10);
@@ -834,7 +835,7 @@ namespace WxConnectionJob
             }
             if (text.Length > 0)
             {
-                new_str = text.Trim(strippedChars.ToCharArray());
+                new_str = string.Concat(text.Split(strippedChars.ToCharArray()));
                 if (new_str.Length > 0)
                 {
                     num = Convert.ToInt32(new_str, 10);
@@ -860,7 +861,7 @@ namespace WxConnectionJob
            int timeout, dataBits;
            if (_flowCBox.SelectedItem.ToString().IndexOf("Hardware") != -1)
                flowCont = "Hardware";
-           else if (_flowCBox.SelectedItem.ToString().IndexOf("XOn/XOff") != -1)
+           else if (_flowCBox.SelectedItem.ToString().IndexOf("Xon/Xoff") != -1)
                flowCont = "XonXoff";
            else if (_flowCBox.SelectedItem.ToString().IndexOf("Cts/Rts") != -1)
                flowCont = "CtsRts";
@@ -868,8 +869,9 @@ namespace WxConnectionJob
                flowCont = "DsrDtr";
            else
                flowCont = "none";
-           // The target value is always "bus"; the target box selection is not read here.
            string target = "bus";
+           if (_targetCBox.SelectedItem.ToString().IndexOf("Single") != -1)
+               target = "single";
            // Anything other than 7, 6 or 5 is treated as 8 data bits.
            if (_dataBitsCBox.SelectedItem.ToString().IndexOf("7") != -1)
                dataBits = 7;
@@ -930,6 +932,11 @@ namespace WxConnectionJob
                 baudRate = "4800";
             else
                baudRate = "0";
+           // An emptied box takes the default it started with.
+           if (_bufferSzTxt.Text == "")
+               _bufferSzTxt.Text = "1024";
+           if (_timeoutTxt.Text == "")
+               _timeoutTxt.Text = "500";
            int bufSz = Convert.ToInt32(_bufferSzTxt.Text);
            timeout = Convert.ToInt32(_timeoutTxt.Text);
 

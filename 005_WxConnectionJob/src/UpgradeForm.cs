@@ -68,11 +68,12 @@ namespace WxConnectionJob
 		}
 		
 		/// <summary>
-		/// _g is null if InitForm was never called, and disposing would then throw.
+		/// _g is null if InitForm was never called.
 		/// </summary>
 		protected override void Dispose( bool disposing )
 		{
-			_g.Dispose();
+			if (_g != null)
+				_g.Dispose();
 			base.Dispose(disposing);
 		}
 		
@@ -427,9 +428,8 @@ namespace WxConnectionJob
 		}
 		
 		/// <summary>
-		/// This must run before the form is disposed, because Dispose calls _g.Dispose() and _g is
-		/// only created here. The steps below must stay in order: clear, then read the embedded
-		/// versions, then read the sensor, then compare.
+		/// _g, which Dispose releases, is only created here. The steps below must stay in order:
+		/// clear, then read the embedded versions, then read the sensor, then compare.
 		/// </summary>
 		public void InitForm(int x, int y)
 		{
@@ -665,6 +665,7 @@ namespace WxConnectionJob
 			// equal, so when the sensor did not answer and the resource was missing, the dialog
 			// reports the two as compatible.
 			_compatible = true;
+			_uploadFPGA = false;
 
 			if (_version1Lbl.Text != _version2Lbl.Text)
 			{
@@ -681,8 +682,7 @@ namespace WxConnectionJob
 				_fpga1Lbl.ForeColor = Color.White;
 				_fpga2Pnl.BackColor = Color.Red;
 				_fpga2Lbl.ForeColor = Color.White;
-				// _uploadFPGA is only ever set here and only reset in InitForm. A recheck that
-				// finds the FPGA matching does not clear it.
+				// _uploadFPGA is set only here and cleared above, so each recheck decides it anew.
 				_uploadFPGA = true;
 				_compatible = false;
 			}

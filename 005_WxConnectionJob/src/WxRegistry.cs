@@ -51,62 +51,62 @@ namespace WxConnectionJob
 		#region [.CE API.]
 
 		[DllImport("coredll.dll", EntryPoint = "RegCreateKeyEx", SetLastError = true)]
-		public static extern int RegCreateKeyEx(uint hKey, 
+		public static extern int RegCreateKeyEx(IntPtr hKey, 
 			string lpSubKey,int reserved, StringBuilder keyClass, int ulOptions, 
-			int samDesired, IntPtr securityAttributes, ref uint phkResult, 
+			int samDesired, IntPtr securityAttributes, ref IntPtr phkResult, 
 			ref uint disposition);
 
 		[DllImport("coredll.dll", EntryPoint = "RegDeleteKey", SetLastError = true)]
-		public static extern int RegDeleteKey(uint hKey, string subKeyName);
+		public static extern int RegDeleteKey(IntPtr hKey, string subKeyName);
 
 		[DllImport("coredll.dll", EntryPoint = "RegOpenKeyEx", SetLastError = true)]
-		public static extern int RegOpenKeyEx(uint hKey, string lpSubKey,
-			int ulOptions, int samDesired, ref uint phkResult);
+		public static extern int RegOpenKeyEx(IntPtr hKey, string lpSubKey,
+			int ulOptions, int samDesired, ref IntPtr phkResult);
 			
 		[DllImport("coredll.dll", EntryPoint = "RegCloseKey", SetLastError = true)]
-		public static extern int RegCloseKey(uint hKey);
+		public static extern int RegCloseKey(IntPtr hKey);
 
 		[DllImport("coredll.dll", EntryPoint = "RegQueryValueEx", SetLastError = true)]
-		public static extern int RegQueryValueEx(uint hKey, string lpValueName,
+		public static extern int RegQueryValueEx(IntPtr hKey, string lpValueName,
 			int lpReserved, out int lpType, byte[] lpData, ref int lpcbData);
 
 		[DllImport("coredll.dll", EntryPoint = "RegSetValueEx", SetLastError = true)]
-		public static extern int RegSetValueEx(uint hKey, string lpValueName,
+		public static extern int RegSetValueEx(IntPtr hKey, string lpValueName,
 			uint Reserved, uint dwType, byte[] lpData, uint cbData);
 
 		[DllImport("coredll.dll", EntryPoint = "RegDeleteValue", SetLastError = true)]
-		public static extern int RegDeleteValue(uint hKey, string valueName);
+		public static extern int RegDeleteValue(IntPtr hKey, string valueName);
 		
 		#endregion
 
 		#region [.Advapi32 API.]
 
 		[DllImport("Advapi32.dll", EntryPoint = "RegCreateKeyEx", SetLastError = true)]
-		public static extern int FullRegCreateKeyEx(uint hKey, 
+		public static extern int FullRegCreateKeyEx(IntPtr hKey, 
 			string lpSubKey,int reserved, StringBuilder keyClass, int ulOptions, 
-			int samDesired, IntPtr securityAttributes, ref uint phkResult, 
+			int samDesired, IntPtr securityAttributes, ref IntPtr phkResult, 
 			ref uint disposition);
 
 		[DllImport("Advapi32.dll", EntryPoint = "RegDeleteKey", SetLastError = true)]
-		public static extern int FullRegDeleteKey(uint hKey, string subKeyName);
+		public static extern int FullRegDeleteKey(IntPtr hKey, string subKeyName);
 
 		[DllImport("Advapi32.dll", EntryPoint = "RegOpenKeyEx", SetLastError = true)]
-		public static extern int FullRegOpenKeyEx(uint hKey, string lpSubKey,
-			int ulOptions, int samDesired, ref uint phkResult);
+		public static extern int FullRegOpenKeyEx(IntPtr hKey, string lpSubKey,
+			int ulOptions, int samDesired, ref IntPtr phkResult);
 			
 		[DllImport("Advapi32.dll", EntryPoint = "RegCloseKey", SetLastError = true)]
-		public static extern int FullRegCloseKey(uint hKey);
+		public static extern int FullRegCloseKey(IntPtr hKey);
 
 		[DllImport("Advapi32.dll", EntryPoint = "RegQueryValueEx", SetLastError = true)]
-		public static extern int FullRegQueryValueEx(uint hKey, string lpValueName,
+		public static extern int FullRegQueryValueEx(IntPtr hKey, string lpValueName,
 			int lpReserved, out int lpType, byte[] lpData, ref int lpcbData);
 
 		[DllImport("Advapi32.dll", EntryPoint = "RegSetValueEx", SetLastError = true)]
-		public static extern int FullRegSetValueEx(uint hKey, string lpValueName,
+		public static extern int FullRegSetValueEx(IntPtr hKey, string lpValueName,
 			uint Reserved, uint dwType, byte[] lpData, uint cbData);
 
 		[DllImport("Advapi32.dll", EntryPoint = "RegDeleteValue", SetLastError = true)]
-		public static extern int FullRegDeleteValue(uint hKey, string valueName);
+		public static extern int FullRegDeleteValue(IntPtr hKey, string valueName);
 		#endregion
 
 		#endregion
@@ -137,9 +137,9 @@ namespace WxConnectionJob
 		public int DeleteKey(uint hKey, string subKeyName)
 		{
 			// Only deletes a subkey that is directly under hKey.
-			if(FullFramework()) return FullRegDeleteKey(hKey, subKeyName);
+			if(FullFramework()) return FullRegDeleteKey((IntPtr)(int)hKey, subKeyName);
 
-			return RegDeleteKey(hKey, subKeyName);
+			return RegDeleteKey((IntPtr)(int)hKey, subKeyName);
 		}
 
 		/// <summary>
@@ -155,9 +155,9 @@ namespace WxConnectionJob
 				if( byteData != null )
 					if(FullFramework())
 					{
-						// The last byte is dropped as the terminator, so ASCII data written
-						// without one loses its final character.
-						for(int i=0;i<(byteData.Length-1);i++)
+						// Reading stops at a terminator, so ASCII data read back is the same
+						// whether it was written with one or without.
+						for(int i=0;i<byteData.Length && byteData[i]!=0;i++)
 							strData=strData + Convert.ToChar(byteData[i]);
 					}
 					else
@@ -194,13 +194,13 @@ namespace WxConnectionJob
 		public byte[] GetValue(uint rootKey, string keyName, string valueName)
 		{
 			byte[] byteData = null;
-			uint hKey = 0;
+			IntPtr hKey = IntPtr.Zero;
 			int retcode = -1;
 
 			try
 			{
-				if(FullFramework()) retcode = FullRegOpenKeyEx(rootKey, keyName, 0, (int)KEY_ALL_ACCESS, ref hKey);
-				else retcode = RegOpenKeyEx(rootKey, keyName, 0, 0, ref hKey);
+				if(FullFramework()) retcode = FullRegOpenKeyEx((IntPtr)(int)rootKey, keyName, 0, (int)KEY_READ, ref hKey);
+				else retcode = RegOpenKeyEx((IntPtr)(int)rootKey, keyName, 0, 0, ref hKey);
 	
 				if (retcode == ERROR_SUCCESS)
 				{
@@ -224,7 +224,7 @@ namespace WxConnectionJob
 			finally
 			{
 				// Closes the key on every exit path, including the early return.
-				if(hKey != 0)
+				if(hKey != IntPtr.Zero)
 					if(FullFramework()) FullRegCloseKey(hKey);
 					else RegCloseKey(hKey);
 			}
@@ -238,13 +238,13 @@ namespace WxConnectionJob
 		/// </summary>
 		public int DeleteValue(uint rootKey, string keyName, string valueName)
 		{
-			uint hKey=0;
+			IntPtr hKey=IntPtr.Zero;
 			int retcode= -1;
 
 			try
 			{
-				if(FullFramework()) retcode = FullRegOpenKeyEx(rootKey, keyName, 0, (int)KEY_ALL_ACCESS, ref hKey);
-				else retcode = RegOpenKeyEx(rootKey, keyName, 0, 0, ref hKey);
+				if(FullFramework()) retcode = FullRegOpenKeyEx((IntPtr)(int)rootKey, keyName, 0, (int)KEY_ALL_ACCESS, ref hKey);
+				else retcode = RegOpenKeyEx((IntPtr)(int)rootKey, keyName, 0, 0, ref hKey);
 	
 				if( retcode == ERROR_SUCCESS )
 				{
@@ -258,7 +258,7 @@ namespace WxConnectionJob
 			}
 			finally
 			{
-				if( hKey != 0 )
+				if( hKey != IntPtr.Zero )
 					if(FullFramework()) FullRegCloseKey(hKey);
 					else RegCloseKey(hKey);
 			}
@@ -269,15 +269,15 @@ namespace WxConnectionJob
 		/// </summary>
 		public void SetString(uint rootKey, string keyName, string valueName, string val)
 		{
-			uint hKey=0;
+			IntPtr hKey=IntPtr.Zero;
 			int retcode = -1;
 			uint hResult = 0;
 
 			try
 			{
 				// Creates the key path when absent; desktop asks for KEY_ALL_ACCESS, CE passes 0.
-				if(FullFramework()) retcode = FullRegCreateKeyEx(rootKey, keyName, 0, null, 0, (int)KEY_ALL_ACCESS, IntPtr.Zero, ref hKey, ref hResult);
-				else retcode = RegCreateKeyEx(rootKey, keyName, 0, null, 0, 0, IntPtr.Zero, ref hKey, ref hResult);
+				if(FullFramework()) retcode = FullRegCreateKeyEx((IntPtr)(int)rootKey, keyName, 0, null, 0, (int)KEY_ALL_ACCESS, IntPtr.Zero, ref hKey, ref hResult);
+				else retcode = RegCreateKeyEx((IntPtr)(int)rootKey, keyName, 0, null, 0, 0, IntPtr.Zero, ref hKey, ref hResult);
 	
 				if(retcode == ERROR_SUCCESS)
 					if(hResult == REG_CREATED_NEW_KEY || hResult == REG_OPENED_EXISTING_KEY)
@@ -295,7 +295,7 @@ namespace WxConnectionJob
 			}
 			finally
 			{
-				if(hKey != 0)
+				if(hKey != IntPtr.Zero)
 					if(FullFramework()) FullRegCloseKey(hKey);
 					else RegCloseKey(hKey);
 			}
@@ -306,14 +306,14 @@ namespace WxConnectionJob
 		/// </summary>
 		public void SetInt(uint rootKey, string keyName, string valueName, int val)
 		{
-			uint hKey=0;
+			IntPtr hKey=IntPtr.Zero;
 			int retcode = -1;
 			uint hResult = 0;
 
 			try
 			{
-				if(FullFramework()) retcode = FullRegCreateKeyEx(rootKey, keyName, 0, null, 0, (int)KEY_ALL_ACCESS, IntPtr.Zero, ref hKey, ref hResult);
-				else retcode = RegCreateKeyEx(rootKey, keyName, 0, null, 0, 0, IntPtr.Zero, ref hKey, ref hResult);
+				if(FullFramework()) retcode = FullRegCreateKeyEx((IntPtr)(int)rootKey, keyName, 0, null, 0, (int)KEY_ALL_ACCESS, IntPtr.Zero, ref hKey, ref hResult);
+				else retcode = RegCreateKeyEx((IntPtr)(int)rootKey, keyName, 0, null, 0, 0, IntPtr.Zero, ref hKey, ref hResult);
 	
 				if(retcode == ERROR_SUCCESS)
 					if(hResult == REG_CREATED_NEW_KEY || hResult == REG_OPENED_EXISTING_KEY)
@@ -327,7 +327,7 @@ namespace WxConnectionJob
 			}
 			finally
 			{
-				if(hKey != 0)
+				if(hKey != IntPtr.Zero)
 					if(FullFramework()) FullRegCloseKey(hKey);
 					else RegCloseKey(hKey);
 			}
