@@ -243,8 +243,8 @@ namespace GarnoLia
 		/// <summary>
 		/// This runs once, because the timer disables itself first. It creates the driver, fills
 		/// the job slots, swaps the splash for the home page, and auto-runs the connect job when
-		/// started from the command line. Any exception is swallowed, which leaves the form showing
-		/// the splash.
+		/// started from the command line. Any exception is shown, and the form stays on the
+		/// splash.
 		/// </summary>
 		private void TimerTick( object sender, EventArgs e )
 		{
@@ -291,6 +291,7 @@ namespace GarnoLia
 			catch ( Exception ex )
 			{
 				string message = ex.Message;
+				MessageBox.Show( message, "Error" );
 			}
 		}
 
@@ -337,6 +338,8 @@ namespace GarnoLia
 					default:
 						break;
 				}
+				brush.Dispose();
+				font.Dispose();
 				System.Threading.Thread.Sleep( 300 );
 			}
 		}
@@ -404,6 +407,10 @@ namespace GarnoLia
 			}
 			// The selection is reset even for non-left buttons, so the next press starts fresh.
 			this._selection = 0;
+			greenBrush.Dispose();
+			greenFont.Dispose();
+			whiteBrush.Dispose();
+			whiteFont.Dispose();
 		}
 
 		/// <summary>
@@ -451,6 +458,10 @@ namespace GarnoLia
 				g.DrawLine( greyPen, 0, 216, 240, 216 );
 			if ( this._activeJobsArr[8] )
 				g.DrawLine( greyPen, 0, 247, 240, 247 );
+			greyPen.Dispose();
+			whiteBrush.Dispose();
+			greenBrush.Dispose();
+			whiteFont.Dispose();
 		}
 
 		private void LoadTheJob( int num, JobType type )
@@ -910,6 +921,8 @@ namespace GarnoLia
 				string pre = "";
 				for(int i=0; i < args.Length; i++)
 				{
+					// A position past the known settings names no value.
+					val = "";
 					if(args[i] != "null")
 					{
 						if(args[0] == "Serial")
