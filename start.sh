@@ -23,7 +23,7 @@ until grep -q ready "$RUN/bus.log" 2>/dev/null; do
     sleep 0.1
 done
 
-cd 001_GarnoLia/bin/Release/net48
+cd GarnoLia/bin/Release/net48
 if [ -n "$DISPLAY" ]; then
     mono "Click! Supervisor.exe" "$@"
 else

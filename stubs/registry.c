@@ -1,6 +1,6 @@
 /*
  * Stand-in for the Windows registry calls of Advapi32.dll that BaseRegistry and WxRegistry
- * (part 005) make. Built as libAdvapi32.so (and libadvapi32.so, the other spelling those classes
+ * (WxConnectionJob) make. Built as libAdvapi32.so (and libadvapi32.so, the other spelling those classes
  * use) for Mono on Linux, where the Windows registry does not exist.
  *
  * The registry lives in a folder: $CLICK_REGISTRY_DIR, or ~/.click/registry when unset. Each key

@@ -1,5 +1,5 @@
 /*
- * Stand-in for the Win32 serial-port calls of kernel32.dll that SerialComm.CommAPI (part 004)
+ * Stand-in for the Win32 serial-port calls of kernel32.dll that SerialComm.CommAPI (WxCommunication)
  * makes. Built as libkernel32.so for Mono on Linux, where kernel32.dll does not exist.
  *
  * A port name such as "COM3" or "COM3:" names the entry COM3 of the folder $CLICK_SERIAL_DIR
