@@ -311,7 +311,7 @@ namespace WxCommunication.ModemComm
         else if( str.Length>0 )
           this._lastError = WxError.WXERR_MODEMPORT_UNKNOWN;
 
-        else if( this._lastError == 0 )
+        else if( this._lastError == WxError.WXERR_SUCCESS )
           this._lastError = WxError.WXERR_MODEMPORT_NODATA;
 
         else this._lastError = WxError.WXERR_MODEMPORT_UNKNOWN;

@@ -321,10 +321,10 @@ namespace WxCommunication.NetworkComm
 			// initialize port to "port is not open"
 			_portIsOpen = false;
 			_reconnectMutex.WaitOne();
-			bool stopLoop = !_stopThread;
+			bool keepTrying = !_stopThread;
 			_reconnectMutex.ReleaseMutex();
 
-			while (stopLoop)
+			while (keepTrying)
 			{
 				try 
 				{
@@ -353,7 +353,7 @@ namespace WxCommunication.NetworkComm
 					_lastError = WxError.WXERR_NETWORKPORT_ERROR;
 					Thread.Sleep(5000);
 					_reconnectMutex.WaitOne();
-					stopLoop = !_stopThread;
+					keepTrying = !_stopThread;
 					_reconnectMutex.ReleaseMutex();
 					continue;
 				}
@@ -471,7 +471,7 @@ namespace WxCommunication.NetworkComm
 			int timeout = 0;
 			uint numRx = 0;
 			bool stopRx = false;
-			bool success = false;
+			bool timedOut = false;
 			int ctr = 0;
 			int charsRxed = 0;
 			bool data = false;
@@ -517,7 +517,7 @@ namespace WxCommunication.NetworkComm
 					_prxBuffer = 0;
 				}
 				_numBytesRecvd = count;
-				if (_lastError != 0) return -1;
+				if (_lastError != WxError.WXERR_SUCCESS) return -1;
 				else return _numBytesRecvd;
 			}
             // Zero means fill the caller's array. A larger request is clipped to the array size
@@ -528,7 +528,7 @@ namespace WxCommunication.NetworkComm
                 count = rxBufSize;
                 _lastError = WxError.WXERR_RXBUFFER_TOOSMALL;
             }
-			while ((!success) && (!stopRx))
+			while ((!timedOut) && (!stopRx))
 			{
 				data = LoadNewData;
 				if (InBufferCount > 0)
@@ -587,7 +587,7 @@ namespace WxCommunication.NetworkComm
 					if (timeout > _rxTimeout)
 					{
 						_lastError = WxError.WXERR_NETWORKPORT_TIMEOUT;
-						success = true;
+						timedOut = true;
 					}
 					else
 					{
@@ -597,7 +597,7 @@ namespace WxCommunication.NetworkComm
 			}
 
 			_numBytesRecvd = (int)numRx;
-			if (_lastError != 0)
+			if (_lastError != WxError.WXERR_SUCCESS)
 				return 0;
 			else
 				return (int)numRx;

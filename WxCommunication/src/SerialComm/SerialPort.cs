@@ -432,9 +432,9 @@ namespace WxCommunication.SerialComm
 			if( _hPort == new IntPtr(-1) ) {
 				// note here that you won't get the HANDLE/error until you inspect it
 				int err = Marshal.GetLastWin32Error();
-				// Win32 error 5 (access denied) usually means another handle already holds the
+				// Access denied usually means another handle already holds the
 				// port, so it is reported as unavailable rather than as a general failure.
-				if(err == 5) {
+				if(err == (int)APIErrors.ERROR_ACCESS_DENIED) {
 					_lastError = WxError.WXERR_SERIALPORT_UNAVAILABLE;
 					return false;
 				}
@@ -734,14 +734,14 @@ namespace WxCommunication.SerialComm
 		public int Receive(ref byte[] rxBuf, int count){
 			byte  b = 0,												// temporary holder for prevChar
 				c = 0;													// used to compare to rxTerminator 
-			int	  bytesrecvd = 0;										// elapsed wait time in ms
+			int	  waited = 0;										// elapsed wait time in ms
 			uint  recvd = 0;											//returned count of bytes recvd
 			bool  timeout = false;										// will this cause to ulltimately stop receive?
 			bool  full = false;											// will this cause to ulltimately stop receive?
 			
 			int i;														// used for loop
 			int j=0;													// used for copy loop
-			bool b_2;
+			bool newData;
 
 			_lastError = WxError.WXERR_SUCCESS;
 			if(!this.IsOpen){
@@ -750,7 +750,7 @@ namespace WxCommunication.SerialComm
 			}
 
 			int max = rxBuf.GetLength(0);
-			b_2 = LoadNewData;
+			newData = LoadNewData;
 			//-------------------------------------
 			// negative count: return whatever is in the buffer right now
 			//-
@@ -795,7 +795,7 @@ namespace WxCommunication.SerialComm
 			} /* END if ()  */
 
 			while ((!timeout) && (!full)){
-				b_2 = LoadNewData;
+				newData = LoadNewData;
 				if (InBufferCount > 0){
 					for (i=0; i < InBufferCount && (!full); i++){
 						//---------------------------------
@@ -843,12 +843,12 @@ namespace WxCommunication.SerialComm
 					// Polls every 10 ms. With the default timeout of 200, the loop sleeps 21 times
 					// (about 210 ms) before giving up. The clock restarts only on each call, not
 					// when new data arrives.
-					if (bytesrecvd > _rxTimeout){
+					if (waited > _rxTimeout){
 						_lastError = WxError.WXERR_SERIALPORT_TIMEOUT;
 						timeout = true;
 					}
 					else{
-						bytesrecvd += 10;		// Stall Time in ms
+						waited += 10;		// Stall Time in ms
 						Thread.Sleep(10);
 					}
 				}/* END if !full */
