@@ -213,9 +213,8 @@ namespace GarnoLia
 				else if ( _exePath.ToLower().IndexOf( "menu" ) != -1 )
 					_exePath = "\\Program Files\\Obdelin\\ClickHome\\";
 				this._splashPic.Location = new Point(0, 0);			
-				// 0x80000001u is HKEY_CURRENT_USER.
-				int x = _registry.GetInt(0x80000001u, @"Software\OBDELIN\Click\", "X");
-				int y = _registry.GetInt(0x80000001u, @"Software\OBDELIN\Click\", "Y");
+				int x = _registry.GetInt(WxRegistry.HKEY_CURRENT_USER, @"Software\OBDELIN\Click\", "X");
+				int y = _registry.GetInt(WxRegistry.HKEY_CURRENT_USER, @"Software\OBDELIN\Click\", "Y");
 				Rectangle rect = Screen.PrimaryScreen.Bounds;
 				// -1 means no position is stored. The window is then placed near screen centre,
 				// using half of its 240×320 client size as the offset.
@@ -290,8 +289,7 @@ namespace GarnoLia
 			}
 			catch ( Exception ex )
 			{
-				string message = ex.Message;
-				MessageBox.Show( message, "Error" );
+				MessageBox.Show( ex.Message, "Error" );
 			}
 		}
 
@@ -737,11 +735,11 @@ namespace GarnoLia
 					// January as "1:31:1".
 					t = Convert.ToInt32(p3, 10);
 					t -= 5;
-					days = (int)(t / 364);
+					days = t / 364;
 					t = t % 364;
 					int month = 0;
 					// One day is taken back for every four 364-day years already counted.
-					t -= (int)(days / 4);
+					t -= days / 4;
 					if(t <= 31)
 						month = 1; // JAN
 					else if(t <= 59)
@@ -811,9 +809,9 @@ namespace GarnoLia
 					// 2000 seconds, shown as "0:33:20".
 					t = Convert.ToInt32(p4, 10);
 					t = t * 2;
-					hours = (int)(t / 3600);
+					hours = t / 3600;
 					secs = t - (hours * 3600);
-					mins = (int)(secs / 60);
+					mins = secs / 60;
 					secs = secs - (mins * 60);
 					p4 = hours.ToString() + ":" + mins.ToString() + ":" + secs.ToString();
 				}
@@ -976,9 +974,9 @@ namespace GarnoLia
 						// The timeout is stored as a number, as the serial settings dialog stores
 						// and reads it.
 						if(val == "Timeout")
-							BaseReg.SetInt(0x80000001u, pre, val, Convert.ToInt32(args[i]));
+							BaseReg.SetInt(BaseRegistry.HKEY_CURRENT_USER, pre, val, Convert.ToInt32(args[i]));
 						else if(val != "" && pre != "")
-							BaseReg.SetString(0x80000001u, pre, val, args[i]);
+							BaseReg.SetString(BaseRegistry.HKEY_CURRENT_USER, pre, val, args[i]);
 					}
 				}
 
@@ -1001,8 +999,8 @@ namespace GarnoLia
 			}
 			if ( this.FullFramework )
 			{
-				_registry.SetInt( 0x80000001u, @"Software\OBDELIN\Click\", "X", this.Top );
-				_registry.SetInt( 0x80000001u, @"Software\OBDELIN\Click\", "Y", this.Left );
+				_registry.SetInt( WxRegistry.HKEY_CURRENT_USER, @"Software\OBDELIN\Click\", "X", this.Top );
+				_registry.SetInt( WxRegistry.HKEY_CURRENT_USER, @"Software\OBDELIN\Click\", "Y", this.Left );
 			}
 			Cursor.Current = Cursors.Default;
 		}
