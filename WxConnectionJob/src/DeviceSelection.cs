@@ -15,9 +15,9 @@ namespace WxConnectionJob
 	{
 		private System.Windows.Forms.Button _okBtn;
 		public  System.Windows.Forms.ListBox _deviceList;
-		private System.Windows.Forms.Label label1;
-		private System.Windows.Forms.Label label2;
-		private System.Windows.Forms.Label label3;
+		private System.Windows.Forms.Label _idLbl;
+		private System.Windows.Forms.Label _clickLbl;
+		private System.Windows.Forms.Label _descriptionLbl;
 		private ClickDriver.Driver _driver;
 		private System.Windows.Forms.Button _restartButton;
 		private bool _restartFlag = false;
@@ -72,9 +72,9 @@ namespace WxConnectionJob
 		{
 			this._okBtn = new System.Windows.Forms.Button();
 			this._deviceList = new System.Windows.Forms.ListBox();
-			this.label1 = new System.Windows.Forms.Label();
-			this.label2 = new System.Windows.Forms.Label();
-			this.label3 = new System.Windows.Forms.Label();
+			this._idLbl = new System.Windows.Forms.Label();
+			this._clickLbl = new System.Windows.Forms.Label();
+			this._descriptionLbl = new System.Windows.Forms.Label();
 			this._restartButton = new System.Windows.Forms.Button();
 			this._okBtn.Font = new System.Drawing.Font("Tahoma", 9.75f, System.Drawing.FontStyle.Bold);
 			this._okBtn.Location = new System.Drawing.Point(40, 230);
@@ -84,18 +84,18 @@ namespace WxConnectionJob
 			this._deviceList.Font = new System.Drawing.Font("Courier New", 9f, System.Drawing.FontStyle.Regular);
 			this._deviceList.Location = new System.Drawing.Point(8, 24);
 			this._deviceList.Size = new System.Drawing.Size(214, 197);
-			this.label1.ForeColor = System.Drawing.Color.White;
-			this.label1.Location = new System.Drawing.Point(20, 8);
-			this.label1.Size = new System.Drawing.Size(18, 16);
-			this.label1.Text = "ID";
-			this.label2.ForeColor = System.Drawing.Color.White;
-			this.label2.Location = new System.Drawing.Point(56, 8);
-			this.label2.Size = new System.Drawing.Size(30, 16);
-			this.label2.Text = "Click";
-			this.label3.ForeColor = System.Drawing.Color.White;
-			this.label3.Location = new System.Drawing.Point(98, 8);
-			this.label3.Size = new System.Drawing.Size(70, 16);
-			this.label3.Text = "Description";
+			this._idLbl.ForeColor = System.Drawing.Color.White;
+			this._idLbl.Location = new System.Drawing.Point(20, 8);
+			this._idLbl.Size = new System.Drawing.Size(18, 16);
+			this._idLbl.Text = "ID";
+			this._clickLbl.ForeColor = System.Drawing.Color.White;
+			this._clickLbl.Location = new System.Drawing.Point(56, 8);
+			this._clickLbl.Size = new System.Drawing.Size(30, 16);
+			this._clickLbl.Text = "Click";
+			this._descriptionLbl.ForeColor = System.Drawing.Color.White;
+			this._descriptionLbl.Location = new System.Drawing.Point(98, 8);
+			this._descriptionLbl.Size = new System.Drawing.Size(70, 16);
+			this._descriptionLbl.Text = "Description";
 			this._restartButton.Enabled = false;
 			this._restartButton.Font = new System.Drawing.Font("Tahoma", 9.75f, System.Drawing.FontStyle.Bold);
 			this._restartButton.Location = new System.Drawing.Point(136, 230);
@@ -105,9 +105,9 @@ namespace WxConnectionJob
 			this.BackColor = System.Drawing.Color.MediumBlue;
 			this.ClientSize = new System.Drawing.Size(232, 293);
 			this.Controls.Add(this._restartButton);
-			this.Controls.Add(this.label3);
-			this.Controls.Add(this.label2);
-			this.Controls.Add(this.label1);
+			this.Controls.Add(this._descriptionLbl);
+			this.Controls.Add(this._clickLbl);
+			this.Controls.Add(this._idLbl);
 			this.Controls.Add(this._deviceList);
 			this.Controls.Add(this._okBtn);
 			this.Text = "Select Device";
@@ -127,7 +127,7 @@ namespace WxConnectionJob
 		{
 			_windowClosed = true;
 			Location = new Point(X,Y);
-			BackColor = Color.FromArgb(42,104,37); ;
+			BackColor = Color.FromArgb(42,104,37);
 		}
 
 		public void InitThread()

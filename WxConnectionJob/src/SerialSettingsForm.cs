@@ -636,10 +636,9 @@ namespace WxConnectionJob
                     }
                 }
                 // Attempt to add port 2, the most commonly-used port on both PPC and CE
-                int p2 = 2;
                 // After this the list always has at least one entry, so portList[0] below cannot
                 // be out of range.
-                if (!portList.Contains(p2))
+                if (!portList.Contains(2))
                     portList.Add(2);
                 portList.Sort();
                 bool com4 = false;
@@ -681,24 +680,19 @@ namespace WxConnectionJob
             string portVal = portString.TrimEnd(characters);
 
             string flowString = _registry.GetString(WxRegistry.HKEY_CURRENT_USER, "Software\\OBDELIN\\Click\\Serial", "FlowControl");
-            char[] characters1 = new char[1];
-            string flowVal = flowString.TrimEnd(characters1);
+            string flowVal = flowString.TrimEnd(characters);
 
             string targetString = _registry.GetString(WxRegistry.HKEY_CURRENT_USER, "Software\\OBDELIN\\Click\\Serial", "TargetNet");
-            char[] characters2 = new char[1];
-            string targetVal = targetString.TrimEnd(characters2);
+            string targetVal = targetString.TrimEnd(characters);
 
             string stopBitsString = _registry.GetString(WxRegistry.HKEY_CURRENT_USER, "Software\\OBDELIN\\Click\\Serial", "StopBits");
-            char[] characters3 = new char[1];
-            string stopBitVal = stopBitsString.TrimEnd(characters3);
+            string stopBitVal = stopBitsString.TrimEnd(characters);
 
             string parityString = _registry.GetString(WxRegistry.HKEY_CURRENT_USER, "Software\\OBDELIN\\Click\\Serial", "Parity");
-            char[] characters4 = new char[1];
-            string parityVal = parityString.TrimEnd(characters4);
+            string parityVal = parityString.TrimEnd(characters);
 
             string baudString = _registry.GetString(WxRegistry.HKEY_CURRENT_USER, "Software\\OBDELIN\\Click\\Serial", "Baud");
-            char[] characters5 = new char[1];
-            string baudVal = baudString.TrimEnd(characters5);
+            string baudVal = baudString.TrimEnd(characters);
 
             int timeout = _registry.GetInt(WxRegistry.HKEY_CURRENT_USER, "Software\\OBDELIN\\Click\\Serial", "Timeout");
 

@@ -135,7 +135,7 @@ namespace WxConnectionJob
 			this.panel1.Text = resources.GetString("panel1.Text");
 			this.panel1.Visible = ((bool)(resources.GetObject("panel1.Visible")));
 			
-			this.panel2.BackColor = System.Drawing.Color.FromArgb(((System.Byte)(42)), ((System.Byte)(104)), ((System.Byte)(37)));
+			this.panel2.BackColor = System.Drawing.Color.FromArgb(42, 104, 37);
 			this.panel2.Controls.Add(this.panel3);
 			this.panel2.Enabled = ((bool)(resources.GetObject("panel2.Enabled")));
 			this.panel2.Location = ((System.Drawing.Point)(resources.GetObject("panel2.Location")));
@@ -436,7 +436,7 @@ namespace WxConnectionJob
 			_g = this.CreateGraphics();
 			
 			ResourceManager resources = new System.Resources.ResourceManager(typeof(WxConnectionJob.UpgradeForm));
-			this.BackColor = System.Drawing.Color.FromArgb(((System.Byte)(42)), ((System.Byte)(104)), ((System.Byte)(37)));
+			this.BackColor = System.Drawing.Color.FromArgb(42, 104, 37);
 			this.Text = resources.GetString("$this.Text");
 			
 			if (_fullFramework)

@@ -108,7 +108,7 @@ namespace WxConnectionJob
 			 // UploadForm
 			 // 
 			 this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedToolWindow;
-			 this.BackColor = System.Drawing.Color.FromArgb(((System.Byte)(42)), ((System.Byte)(104)), ((System.Byte)(37)));
+			 this.BackColor = System.Drawing.Color.FromArgb(42, 104, 37);
 			 this.ClientSize = new System.Drawing.Size( 224, 112 );
 			 this.Controls.Add( _startBtn );
 			 this.Controls.Add( _label );
