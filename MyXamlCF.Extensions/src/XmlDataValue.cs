@@ -33,9 +33,7 @@ namespace MyXamlCF.Extensions
 
 		public override string ToString()
 		{
-			string tmp = String.Empty;
-
-			return tmp;
+			return String.Empty;
 		}
 
 		public XmlDataValue()
