@@ -419,7 +419,7 @@ namespace WxConnectionJob
 				if(_fullFramework) retValue=FullRegEnumValue((IntPtr)key,i,name,ref size,0,ref type,0,0);
 				else retValue=RegEnumValue((IntPtr)key,i,name,ref size,0,ref type,0,0);
 
-				if(retValue==0)
+				if(retValue==ERROR_SUCCESS)
 				{
 					i++;
 					myKeyList.Add(name.ToString());
@@ -427,7 +427,7 @@ namespace WxConnectionJob
 					size=256;
 				}
 
-			}while (retValue==0) ;
+			}while (retValue==ERROR_SUCCESS) ;
 
 			return myKeyList;
 		}
@@ -448,7 +448,7 @@ namespace WxConnectionJob
 				if(_fullFramework) retValue=FullRegEnumKeyEx((IntPtr)key,i,name,ref size,0,0,0,0);
 				else retValue=RegEnumKeyEx((IntPtr)key,i,name,ref size,0,0,0,0);
 
-				if(retValue==0)
+				if(retValue==ERROR_SUCCESS)
 				{
 					i++;
 					// Same reset as for values: the call shrinks size to the returned name length.
@@ -456,7 +456,7 @@ namespace WxConnectionJob
 					myKeyList.Add(name.ToString());
 				}
 
-			}while (retValue==0) ;
+			}while (retValue==ERROR_SUCCESS) ;
 
 			return myKeyList;
 		}
